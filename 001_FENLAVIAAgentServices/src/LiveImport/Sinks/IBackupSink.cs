@@ -1,0 +1,46 @@
+namespace FENLAVIA.Agent.Services.LiveImport.Sinks;
+
+/// <summary>
+/// Backup-stream listener. Opens a TLS listener on an ephemeral port, accepts
+/// exactly one connection from an authorized source, and hands the decrypted
+/// stream to the chained writer (which here terminates at the VHDX writer).
+/// The agent initiates all connections; the source never connects back.
+///
+/// Implementations must be disposable and must not leave a listening port
+/// behind after Dispose or after a cancel.
+/// </summary>
+public interface IBackupSink : IAsyncDisposable
+{
+    /// <summary>
+    /// Open the listener. Returns the connection info
+    /// (port + cert fingerprint + unique backup device name) that the TSQL
+    /// generator needs to emit the BACKUP DATABASE statement.
+    /// </summary>
+    Task<SinkConnectionInfo> OpenAsync(SinkOpenRequest request, CancellationToken cancellationToken);
+
+    /// <summary>
+    /// Wait for the source to finish writing the backup stream. Resolves when
+    /// the writer has flushed and the connection has closed cleanly, or
+    /// throws on any upstream error (TLS alert, partial write, etc.).
+    /// </summary>
+    Task<SinkCompletionResult> WaitForCompletionAsync(CancellationToken cancellationToken);
+
+    /// <summary>
+    /// Running total of bytes received so far. Used by the orchestrator to
+    /// back the <c>BackupBytesReceived</c> progress phase.
+    /// </summary>
+    long BytesReceived { get; }
+
+    /// <summary>
+    /// Periodic throughput sample pushed by the sink implementation.
+    /// Subscribers should be cheap (no I/O, no long awaits).
+    /// </summary>
+    event EventHandler<SinkThroughputSample>? ThroughputSample;
+
+    /// <summary>
+    /// Cancel path. Aborts the listener, drops any in-flight connection, and
+    /// removes the partial VHDX. Safe to call when <see cref="OpenAsync"/> has
+    /// not succeeded or has already been closed.
+    /// </summary>
+    Task AbortAsync(CancellationToken cancellationToken);
+}

@@ -1,0 +1,23 @@
+using System.Text.Json;
+using Microsoft.EntityFrameworkCore;
+using FENLAVIA.Data;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Metadata;
+using Microsoft.EntityFrameworkCore.Migrations;
+using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
+
+#nullable disable
+
+namespace FENLAVIA.Data.Migrations
+{
+    public partial class AddAuthentication : Migration
+    {
+        /// <summary>
+        /// EF Core instantiates migrations by reflection, so this parameterless public constructor
+        /// must stay available.
+        /// </summary>
+        public AddAuthentication()
+        {
+        }
+    }
+}
