@@ -22,6 +22,11 @@ public class DatabaseManagement
     /// </summary>
     private ServerConnection ServerConn { get; set; }
 
+    /// <summary>
+    /// Connects with Windows integrated security, like the three-argument overload without credentials.
+    /// </summary>
+    public void SetServerConnection(string serverName) => SetServerConnection(serverName, null!, null!);
+
     public void SetServerConnection(string serverName, string userName, string password)
     {
         try

@@ -56,7 +56,7 @@ public sealed class LiveImportOrchestrator : ILiveImportOrchestrator
         // all retries.
         var startedUtc = DateTime.UtcNow;
         var sampler = new ThroughputSampler();
-        progress?.Report(new LiveImportProgressUpdate("Probing source", 5));
+        progress?.Report(new LiveImportProgressUpdate("Probing source", 5, null, null));
 
         // 1. Probe — also exercises the credentials.
         var probeDetails = new LiveSourceConnectionDetails(request.Server, request.Port, request.DatabaseName,
@@ -136,7 +136,7 @@ public sealed class LiveImportOrchestrator : ILiveImportOrchestrator
                 {
                     retriesConsumed++;
                     progress?.Report(new LiveImportProgressUpdate(
-                        $"Retrying (attempt {attempt + 1} of {maxAttempts})", 10));
+                        $"Retrying (attempt {attempt + 1} of {maxAttempts})", 10, null, null));
                     // Backoff is indexed from zero, so the first retry waits BackoffFor(0).
                     // Cancellation during the delay throws out of the loop, and the finally still
                     // disposes the sink.
@@ -169,18 +169,18 @@ public sealed class LiveImportOrchestrator : ILiveImportOrchestrator
                         request.DatabaseName,
                         probeResult.ProductMajorVersion ?? 0,
                         (probeResult.HostPlatform ?? "").Equals("Windows", StringComparison.OrdinalIgnoreCase)
-                            ? SourceOs.Windows : SourceOs.Unknown,
+                            ? SourceOs.Windows : SourceOs.Linux,
                         request.Transport,
                         sinkInfo.DeviceTarget,
                         request.UseZstdCompression,
-                        UseCopyOnly: !IsExpressEdition(probeResult.Edition)));
+                        SupportsCompression: !IsExpressEdition(probeResult.Edition)));
                     // The generated T-SQL passes the safety guard before it is shown to the
                     // operator, just as it does before it is executed in auto mode.
                     _guard.EnsureSafe(sql);
                     progress?.Report(new LiveImportProgressUpdate(
                         "Waiting for manual BACKUP. Run the displayed T-SQL on the source SQL Server.",
-                        15,
-                        SourceSqlToRun: sql));
+                        15, null, null,
+                        ManualBackupTsql: sql));
                 }
 
                 // This clears any earlier exception message, so a later sink failure without its
@@ -206,7 +206,7 @@ public sealed class LiveImportOrchestrator : ILiveImportOrchestrator
             // The status string is copied into the audit entry, so the error text becomes part of
             // the persisted record.
             string status = success ? "Completed" : $"Failed: {finalError ?? "unknown"}";
-            if (success) progress?.Report(new LiveImportProgressUpdate("Backup complete", 100));
+            if (success) progress?.Report(new LiveImportProgressUpdate("Backup complete", 100, null, null));
 
             var transportName = sink is S3Sink ? "S3" : "SMB";
             var audit = BuildAuditEntry(request, probeResult, sinkInfo, startedUtc, status,
@@ -248,7 +248,8 @@ public sealed class LiveImportOrchestrator : ILiveImportOrchestrator
     };
 
     /// <summary>
-    /// A null edition counts as not Express, so COPY_ONLY is requested.
+    /// Express editions cannot compress a backup. A null edition counts as not Express, so
+    /// COMPRESSION is requested.
     /// </summary>
     private static bool IsExpressEdition(string? edition)
         => edition != null && edition.Contains("Express", StringComparison.OrdinalIgnoreCase);
@@ -265,11 +266,11 @@ public sealed class LiveImportOrchestrator : ILiveImportOrchestrator
             request.DatabaseName,
             probe.ProductMajorVersion ?? 0,
             (probe.HostPlatform ?? "").Equals("Windows", StringComparison.OrdinalIgnoreCase)
-                ? SourceOs.Windows : SourceOs.Unknown,
+                ? SourceOs.Windows : SourceOs.Linux,
             request.Transport,
             sinkInfo.DeviceTarget,
             request.UseZstdCompression,
-            UseCopyOnly: !IsExpressEdition(probe.Edition)));
+            SupportsCompression: !IsExpressEdition(probe.Edition)));
         _guard.EnsureSafe(sql);
 
         var b = new SqlConnectionStringBuilder
@@ -282,7 +283,7 @@ public sealed class LiveImportOrchestrator : ILiveImportOrchestrator
         };
         // Only SQL authentication places the username and password in the connection string. Every
         // other mode uses the agent process's Windows identity.
-        if (request.AuthMode == LiveAuthMode.SqlServer)
+        if (request.AuthMode == LiveSourceAuthMode.SqlAuthentication)
         {
             b.UserID = request.Username;
             b.Password = request.Password;
@@ -317,7 +318,7 @@ public sealed class LiveImportOrchestrator : ILiveImportOrchestrator
             "", "", null,
             request.ManualBackupMode ? "operator" : "agent",
             request.MaxRetries, 0, bytes,
-            AgentTargetPath: "");
+            ImportedByUser: "");
         return new LiveImportOutcome(false, bytes, 0, error, audit);
     }
 
@@ -341,7 +342,7 @@ public sealed class LiveImportOrchestrator : ILiveImportOrchestrator
             host, shareLast, null,
             request.ManualBackupMode ? "operator" : "agent",
             request.MaxRetries, retriesConsumed, bytes,
-            AgentTargetPath: "");
+            ImportedByUser: "");
     }
 
     /// <summary>

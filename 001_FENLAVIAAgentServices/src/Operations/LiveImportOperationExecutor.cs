@@ -91,8 +91,8 @@ public class LiveImportOperationExecutor : ILiveImportOperationExecutor
         };
 
         var request = new LiveImportRequest(
-            SourceServer: server,
-            SourcePort: port,
+            Server: server,
+            Port: port,
             DatabaseName: databaseName,
             AuthMode: authMode,
             Username: username,

@@ -264,9 +264,9 @@ namespace FENLAVIA.Agent.Services.Operations
                 try
                 {
                     var headerInfo = databaseManagement.GetBackupHeaderInfo(backupFilePath);
-                    originalDatabaseName = headerInfo.DatabaseName ?? databaseName;
-                    sqlServerVersion = headerInfo.SqlServerVersion;
-                    sqlServerEdition = headerInfo.SqlServerEdition;
+                    originalDatabaseName = headerInfo.databaseName ?? databaseName;
+                    sqlServerVersion = headerInfo.version;
+                    sqlServerEdition = headerInfo.edition;
                     
                     _logger.LogInformation(
                         "Backup contains database '{OriginalDatabaseName}' from SQL Server version: {SqlServerVersion}",

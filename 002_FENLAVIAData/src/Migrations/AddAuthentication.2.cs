@@ -10,6 +10,8 @@ using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 
 namespace FENLAVIA.Data.Migrations
 {
+    [DbContext(typeof(AgentDbContext))]
+    [Migration("20260410120000_AddAuthentication")]
     public partial class AddAuthentication : Migration
     {
         /// <summary>

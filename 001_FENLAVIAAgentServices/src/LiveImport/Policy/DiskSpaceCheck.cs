@@ -46,8 +46,8 @@ public sealed class DiskSpaceCheck
         // free space.
         var availableBytes = drive.AvailableFreeSpace;
         return new DiskSpaceCheckResult(
-            HasEnoughSpace: availableBytes >= requiredBytes,
-            EstimatedBytes: estimatedSourceBytes,
+            Sufficient: availableBytes >= requiredBytes,
+            EstimatedSourceBytes: estimatedSourceBytes,
             RequiredBytes: requiredBytes,
             AvailableBytes: availableBytes,
             DestinationPath: destinationPath);

@@ -80,7 +80,7 @@ public sealed class LiveSourceProbeService : ILiveSourceProbeService
             // the server could not evaluate them.
             return new ProbeResult(
                 Success: true,
-                ServerVersion: version,
+                Version: version,
                 ProductMajorVersion: productMajor,
                 Edition: edition,
                 HostPlatform: hostPlatform,
@@ -100,7 +100,7 @@ public sealed class LiveSourceProbeService : ILiveSourceProbeService
 
             return new ProbeResult(
                 Success: false,
-                ServerVersion: null,
+                Version: null,
                 ProductMajorVersion: null,
                 Edition: null,
                 HostPlatform: null,
@@ -114,7 +114,7 @@ public sealed class LiveSourceProbeService : ILiveSourceProbeService
             _logger.LogError(ex, "Probe statement was refused by the safety guard. This is a code bug.");
             return new ProbeResult(
                 Success: false,
-                ServerVersion: null,
+                Version: null,
                 ProductMajorVersion: null,
                 Edition: null,
                 HostPlatform: null,
@@ -235,7 +235,7 @@ public sealed class LiveSourceProbeService : ILiveSourceProbeService
 
             // Any mode other than SqlAuth uses Windows integrated security, so the agent's own
             // identity connects.
-            if (details.AuthMode == Models.SourceAuthMode.SqlAuth)
+            if (details.AuthMode == LiveSourceAuthMode.SqlAuthentication)
             {
                 builder.UserID   = details.Username ?? throw new ArgumentException("Username required for SQL Auth", nameof(details));
                 builder.Password = details.Password ?? throw new ArgumentException("Password required for SQL Auth", nameof(details));

@@ -356,7 +356,7 @@ internal sealed class BackingFileStore : INTFileStore
             },
             FileSystemInformationClass.FileFsAttributeInformation => new FileFsAttributeInformation
             {
-                FileSystemAttributes = FileSystemAttributes.CasePreservedNamed | FileSystemAttributes.UnicodeOnDisk,
+                FileSystemAttributes = FileSystemAttributes.CasePreservedNames | FileSystemAttributes.UnicodeOnDisk,
                 MaximumComponentNameLength = 255,
                 FileSystemName = "NTFS"
             },

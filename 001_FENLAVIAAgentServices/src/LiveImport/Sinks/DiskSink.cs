@@ -55,10 +55,10 @@ public sealed class DiskSink : IBackupSink, IAsyncDisposable
         _logger.LogInformation("Disk sink opened: target={Path}", _backingFilePath);
 
         return Task.FromResult(new SinkConnectionInfo(
-            EffectiveTargetId: _backingFilePath,
-            BackgroundEntityName: null,
-            ConnectionIdentifier: null,
-            SpidIdentifier: null));
+            DeviceTarget: _backingFilePath,
+            AccessKeyOrUsername: null!,
+            SecretKeyOrPassword: null!,
+            CredentialSetupTSql: null!));
     }
 
     private async Task SamplerLoopAsync(CancellationToken ct)

@@ -157,13 +157,13 @@ public class AgentCloneController : ControllerBase
             }
 
             // 3. Delete old VHDX file
-            if (File.Exists(request.Clone.VhdxPath))
+            if (System.IO.File.Exists(request.Clone.VhdxPath))
             {
                 _logger.LogInformation(
                     "Deleting old clone VHDX: {VhdxPath}",
                     request.Clone.VhdxPath);
 
-                File.Delete(request.Clone.VhdxPath);
+                System.IO.File.Delete(request.Clone.VhdxPath);
                 result.OldVhdxDeleted = true;
 
                 _logger.LogInformation("Old clone VHDX deleted successfully");
