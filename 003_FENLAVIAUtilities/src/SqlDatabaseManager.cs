@@ -114,8 +114,7 @@ public class SqlDatabaseManager : ISqlDatabaseManager
         {
             _logger.LogInformation("Getting database file paths for: {DatabaseName} on {SqlInstance}", databaseName, sqlInstance);
 
-            // The inner catch turns every query failure into null, so the outer catch only sees
-            // failures to schedule the task.
+            // Query failures, a refused connection included, are logged and passed to the caller.
             return await Task.Run(() =>
             {
                 try
@@ -147,7 +146,7 @@ public class SqlDatabaseManager : ISqlDatabaseManager
                 catch (Exception ex)
                 {
                     _logger.LogWarning(ex, "Error getting database file paths");
-                    return null;
+                    throw;
                 }
             });
         }
