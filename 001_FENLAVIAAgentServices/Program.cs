@@ -1,4 +1,6 @@
+using System.Security.Cryptography.X509Certificates;
 using FENLAVIA.Agent.Endpoints;
+using FENLAVIA.Agent.Options;
 using FENLAVIA.Agent.Services;
 using FENLAVIA.Agent.Services.Discovery;
 using FENLAVIA.Agent.Services.LiveImport;
@@ -9,6 +11,7 @@ using FENLAVIA.Agent.Services.LiveImport.Sinks;
 using FENLAVIA.Agent.Services.LiveImport.Tls;
 using FENLAVIA.Agent.Services.Operations;
 using FENLAVIA.Utilities;
+using Microsoft.Extensions.Options;
 
 // Configuration is read from the program's folder, where enrollment writes appsettings.json back.
 var builder = WebApplication.CreateBuilder(new WebApplicationOptions
@@ -18,7 +21,14 @@ var builder = WebApplication.CreateBuilder(new WebApplicationOptions
 });
 
 var port = builder.Configuration.GetValue("Agent:Port", 5055);
-builder.WebHost.ConfigureKestrel(kestrel => kestrel.ListenAnyIP(port));
+var useHttps = builder.Configuration.GetValue<bool>("Agent:UseHttps");
+builder.WebHost.ConfigureKestrel(kestrel => kestrel.ListenAnyIP(port, listen =>
+{
+    if (useHttps)
+    {
+        listen.UseHttps(kestrel.ApplicationServices.GetRequiredService<IAgentCertificateProvider>().Certificate);
+    }
+}));
 
 var services = builder.Services;
 services.AddControllers();
@@ -73,6 +83,25 @@ services.AddSingleton<IAgentCertificateAuthority>(sp => AgentCertificateAuthorit
     builder.Configuration["LiveImport:CertificateAuthority:StoragePath"] is { Length: > 0 } caPath ? caPath : Path.Combine(AppContext.BaseDirectory, "ca"),
     builder.Configuration["LiveImport:CertificateAuthority:Password"] ?? string.Empty,
     sp.GetRequiredService<ILogger<AgentCertificateAuthority>>()));
+
+// Enrollment, check-in and the clone-audit request to the management server, once the listener is up.
+services.Configure<AgentOptions>(builder.Configuration.GetSection(AgentOptions.SectionName));
+services.Configure<ServerOptions>(builder.Configuration.GetSection(ServerOptions.SectionName));
+services.AddSingleton<IAgentApiKeyProvider, AgentApiKeyProvider>();
+services.AddSingleton<IServerLicenseMonitor, ServerLicenseMonitor>();
+services.AddSingleton<ICertificateService, CertificateService>();
+if (useHttps)
+{
+    // One certificate serves TLS and gives the thumbprint enrollment sends. Re-imported from PKCS#12
+    // because Windows TLS cannot use the ephemeral key of a freshly made certificate.
+    services.AddSingleton<IAgentCertificateProvider>(sp => new AgentCertificateProvider(X509CertificateLoader.LoadPkcs12(
+        sp.GetRequiredService<ICertificateService>()
+            .GetOrCreateCertificate(sp.GetRequiredService<IOptions<AgentOptions>>().Value.Hostname)
+            .Export(X509ContentType.Pkcs12), null)));
+}
+// Typed clients are transient: the hosted service holds one instance for all three calls.
+services.AddHttpClient<IAgentCheckInService, AgentCheckInService>();
+services.AddHostedService<AgentCheckInHostedService>();
 
 var app = builder.Build();
 
