@@ -8,11 +8,11 @@ namespace FENLAVIA.Tests.Agent;
 /// <summary>
 /// The agent as Program builds it: operation queue and polling, status, folder endpoints.
 /// </summary>
-public class AgentHostingTests : IClassFixture<WebApplicationFactory<Program>>
+public class AgentHostingTests : IClassFixture<AgentFactory>
 {
     private readonly HttpClient _client;
 
-    public AgentHostingTests(WebApplicationFactory<Program> factory)
+    public AgentHostingTests(AgentFactory factory)
     {
         _client = factory.CreateClient();
     }
