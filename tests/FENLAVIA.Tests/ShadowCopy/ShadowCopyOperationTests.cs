@@ -6,11 +6,11 @@ namespace FENLAVIA.Tests.ShadowCopy;
 /// <summary>
 /// The "shadow-copy" operation through /api/operations.
 /// </summary>
-public class ShadowCopyOperationTests : IClassFixture<WebApplicationFactory<Program>>
+public class ShadowCopyOperationTests : IClassFixture<AgentFactory>
 {
     private readonly HttpClient _client;
 
-    public ShadowCopyOperationTests(WebApplicationFactory<Program> factory)
+    public ShadowCopyOperationTests(AgentFactory factory)
     {
         _client = factory.CreateClient();
     }

@@ -8,7 +8,7 @@ namespace FENLAVIA.Tests.ShadowCopy;
 /// <summary>
 /// POST /api/ShadowCopy/request. No SQL Server runs here, so a valid job ends Failed at its first step.
 /// </summary>
-public class ShadowCopyRequestTests : IClassFixture<WebApplicationFactory<Program>>
+public class ShadowCopyRequestTests : IClassFixture<AgentFactory>
 {
     internal static readonly object ValidRequest = new
     {
@@ -25,7 +25,7 @@ public class ShadowCopyRequestTests : IClassFixture<WebApplicationFactory<Progra
 
     private readonly HttpClient _client;
 
-    public ShadowCopyRequestTests(WebApplicationFactory<Program> factory)
+    public ShadowCopyRequestTests(AgentFactory factory)
     {
         _client = factory.CreateClient();
     }

@@ -10,12 +10,12 @@ namespace FENLAVIA.Tests.ShadowCopy;
 /// The rules a shadow copy rests on: image naming and retention, the format per platform, and the
 /// image services' checks against images that qemu-img makes.
 /// </summary>
-public class ShadowCopyRuleTests : IClassFixture<WebApplicationFactory<Program>>
+public class ShadowCopyRuleTests : IClassFixture<AgentFactory>
 {
     private readonly ImageFormatServiceFactory _formats;
     private readonly IHostOsService _hostOs;
 
-    public ShadowCopyRuleTests(WebApplicationFactory<Program> factory)
+    public ShadowCopyRuleTests(AgentFactory factory)
     {
         _formats = factory.Services.GetRequiredService<ImageFormatServiceFactory>();
         _hostOs = factory.Services.GetRequiredService<IHostOsService>();
