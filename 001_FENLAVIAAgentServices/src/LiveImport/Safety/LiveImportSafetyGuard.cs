@@ -26,8 +26,9 @@ public sealed partial class LiveImportSafetyGuard : ILiveImportSafetyGuard
         }
 
         // String literals and bracketed names may hold any text (a device path, a secret, a
-        // database name), so keywords are looked for outside them only.
-        var code = BracketedName().Replace(StringLiteral().Replace(tsql, "''"), "[]").Trim();
+        // database name), so keywords are looked for outside them only. Both are matched in one
+        // pass, so a quote inside a name such as [O'Brien] does not open a literal.
+        var code = QuotedText().Replace(tsql, m => m.Value.EndsWith(']') ? "[]" : "''").Trim();
         if (code.Contains(';') || code.Contains("--") || code.Contains("/*"))
         {
             return new LiveImportSafetyValidationResult(false, "Only a single statement without comments is allowed.");
@@ -67,17 +68,14 @@ public sealed partial class LiveImportSafetyGuard : ILiveImportSafetyGuard
         "OPENQUERY", "OPENDATASOURCE", "BULK", "RECONFIGURE", "USE", "WAITFOR"
     };
 
-    [GeneratedRegex(@"N?'(?:[^']|'')*'", RegexOptions.CultureInvariant)]
-    private static partial Regex StringLiteral();
+    [GeneratedRegex(@"\[(?:[^\]]|\]\])*\]|N?'(?:[^']|'')*'", RegexOptions.CultureInvariant)]
+    private static partial Regex QuotedText();
 
     [GeneratedRegex(@"^BACKUP\s+DATABASE\s+\[\]\s+TO\s+(?:URL|DISK)\s*=\s*''\s+WITH\s", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
     private static partial Regex BackupDatabase();
 
     [GeneratedRegex(@"^CREATE\s+CREDENTIAL\s+\[\]\s+WITH\s+IDENTITY\s*=\s*''\s*,\s*SECRET\s*=\s*''$", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
     private static partial Regex CreateCredential();
-
-    [GeneratedRegex(@"\[(?:[^\]]|\]\])*\]", RegexOptions.CultureInvariant)]
-    private static partial Regex BracketedName();
 
     [GeneratedRegex(@"^SELECT\s", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
     private static partial Regex Select();

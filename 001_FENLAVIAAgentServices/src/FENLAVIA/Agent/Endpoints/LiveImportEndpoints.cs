@@ -48,7 +48,7 @@ internal static class LiveImportEndpoints
                     });
                 }
 
-                // Username and Password pass through unchecked for either mode; Port may be null.
+                // Username and Password pass through unchecked for either mode; an omitted Port is 1433.
                 var details = new LiveSourceConnectionDetails(
                     Server: request.Server,
                     Port: request.Port,
