@@ -27,6 +27,7 @@ public sealed class LiveImportOrchestrator : ILiveImportOrchestrator
     private readonly AdaptiveRetryPolicy _retryPolicy;
     private readonly S3SinkOptions _s3Options;
     private readonly ILogger<LiveImportOrchestrator> _logger;
+    private bool _credentialCreated;
 
     public LiveImportOrchestrator(
         ILiveSourceProbeService probe,
@@ -98,7 +99,8 @@ public sealed class LiveImportOrchestrator : ILiveImportOrchestrator
             var sinkInfo = await sink.OpenAsync(new SinkOpenRequest(
                 destinationVhdxPath,
                 request.EstimatedSourceSizeBytes ?? probeResult.EstimatedDatabaseSizeBytes,
-                request.ImportId), cancellationToken);
+                request.ImportId,
+                request.Server), cancellationToken);
 
             // The handler is attached only after OpenAsync returns, so samples raised during
             // opening are not seen. The size estimate resolves the same way as the one given to
@@ -177,6 +179,12 @@ public sealed class LiveImportOrchestrator : ILiveImportOrchestrator
                     // The generated T-SQL passes the safety guard before it is shown to the
                     // operator, just as it does before it is executed in auto mode.
                     _guard.EnsureSafe(sql);
+                    // BACKUP TO URL needs the sink's credential, so its statement is shown first.
+                    if (!string.IsNullOrEmpty(sinkInfo.CredentialSetupTSql))
+                    {
+                        _guard.EnsureSafe(sinkInfo.CredentialSetupTSql);
+                        sql = sinkInfo.CredentialSetupTSql + Environment.NewLine + sql;
+                    }
                     progress?.Report(new LiveImportProgressUpdate(
                         "Waiting for manual BACKUP. Run the displayed T-SQL on the source SQL Server.",
                         15, null, null,
@@ -208,7 +216,7 @@ public sealed class LiveImportOrchestrator : ILiveImportOrchestrator
             string status = success ? "Completed" : $"Failed: {finalError ?? "unknown"}";
             if (success) progress?.Report(new LiveImportProgressUpdate("Backup complete", 100, null, null));
 
-            var transportName = sink is S3Sink ? "S3" : "SMB";
+            var transportName = sink switch { S3Sink => "S3", SmbSink => "SMB", _ => "Disk" };
             var audit = BuildAuditEntry(request, probeResult, sinkInfo, startedUtc, status,
                 retriesConsumed, totalBytes, transportName);
 
@@ -272,6 +280,8 @@ public sealed class LiveImportOrchestrator : ILiveImportOrchestrator
             request.UseZstdCompression,
             SupportsCompression: !IsExpressEdition(probe.Edition)));
         _guard.EnsureSafe(sql);
+        var credentialSql = _credentialCreated ? null : sinkInfo.CredentialSetupTSql;
+        if (!string.IsNullOrEmpty(credentialSql)) _guard.EnsureSafe(credentialSql);
 
         var b = new SqlConnectionStringBuilder
         {
@@ -297,6 +307,14 @@ public sealed class LiveImportOrchestrator : ILiveImportOrchestrator
         // whether or not the BACKUP throws.
         await using var conn = new SqlConnection(b.ConnectionString);
         await conn.OpenAsync(ct);
+        // BACKUP TO URL authenticates with the sink's credential; it is created once per run, and a
+        // retried BACKUP reuses it.
+        if (!string.IsNullOrEmpty(credentialSql))
+        {
+            await using var credential = new SqlCommand(credentialSql, conn);
+            await credential.ExecuteNonQueryAsync(ct);
+            _credentialCreated = true;
+        }
         // The timeout is set on the command as well, so the wait is unbounded here too.
         await using var cmd = new SqlCommand(sql, conn) { CommandTimeout = 0 };
         await cmd.ExecuteNonQueryAsync(ct);

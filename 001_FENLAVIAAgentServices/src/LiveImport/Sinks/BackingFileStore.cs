@@ -21,6 +21,7 @@ internal sealed class BackingFileStore : INTFileStore
 
     private readonly FileStream _backing;
     private readonly Action<int> _onBytesWritten;
+    private readonly Action? _onFileClosed;
     private readonly DateTime _createdUtc = DateTime.UtcNow;
     private readonly object _sync = new();
     /// <summary>
@@ -29,13 +30,14 @@ internal sealed class BackingFileStore : INTFileStore
     /// </summary>
     private bool _created;
 
-    public BackingFileStore(string backingFileName, FileStream backing, Action<int> onBytesWritten)
+    public BackingFileStore(string backingFileName, FileStream backing, Action<int> onBytesWritten, Action? onFileClosed = null)
     {
         // Stored in the same normalised form as incoming paths, so the comparison in CreateFile
         // lines up.
         BackingFileName = NormaliseName(backingFileName);
         _backing = backing;
         _onBytesWritten = onBytesWritten;
+        _onFileClosed = onFileClosed;
     }
 
     public NTStatus CreateFile(
@@ -119,10 +121,11 @@ internal sealed class BackingFileStore : INTFileStore
     public NTStatus CloseFile(object handle)
     {
         // The root handle has nothing to flush. A file close flushes buffers without a
-        // flush-to-disk request and leaves the stream open.
+        // flush-to-disk request, leaves the stream open and reports the close to the sink.
         if (handle is FileHandle)
         {
             lock (_sync) { _backing.Flush(); }
+            _onFileClosed?.Invoke();
         }
         return NTStatus.STATUS_SUCCESS;
     }

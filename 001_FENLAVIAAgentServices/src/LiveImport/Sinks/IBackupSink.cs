@@ -20,8 +20,9 @@ public interface IBackupSink : IAsyncDisposable
 
     /// <summary>
     /// Wait for the source to finish writing the backup stream. Resolves when
-    /// the writer has flushed and the connection has closed cleanly, or
-    /// throws on any upstream error (TLS alert, partial write, etc.).
+    /// the writer has flushed and the connection has closed cleanly, or with
+    /// Success = false on an upstream error (aborted upload, bad part, etc.).
+    /// A later call after a result waits for the next attempt.
     /// </summary>
     Task<SinkCompletionResult> WaitForCompletionAsync(CancellationToken cancellationToken);
 
