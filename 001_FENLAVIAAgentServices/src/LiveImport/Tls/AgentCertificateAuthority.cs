@@ -6,6 +6,7 @@ using System.Net;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using FENLAVIA.Utilities;
 using Microsoft.Extensions.Logging;
 
 namespace FENLAVIA.Agent.Services.LiveImport.Tls;
@@ -138,7 +139,8 @@ public sealed class AgentCertificateAuthority : IAgentCertificateAuthority, IDis
     /// <summary>
     /// Write the agent CA's public cert to a PEM file (so operators
     /// can paste it into the web UI as a trust anchor) AND,
-    /// on Linux/macOS, copy it into mssql's CA trust directory so the
+    /// on Linux/macOS, copy it into mssql's CA trust directory (on Windows, into the
+    /// machine root store) so the
     /// SQL Server BACKUP officer trusts the agent's leaf cert.
     /// Idempotent: file writes only fire when the on-disk PEM doesn't
     /// match the current CA, and the mssql-trust install is a no-op
@@ -187,7 +189,13 @@ public sealed class AgentCertificateAuthority : IAgentCertificateAuthority, IDis
 
         if (OperatingSystem.IsWindows())
         {
-            // No mssql trust directory to install into on Windows.
+            // SQL Server on Windows trusts certificates through the machine's root store; only the
+            // public part goes there.
+            using var publicCa = X509CertificateLoader.LoadCertificate(ca.Export(X509ContentType.Cert));
+            if (!new CertificateTrustManager().TrustCertificate(publicCa, "Agent CA"))
+            {
+                logger.LogWarning("Could not add the agent CA to the machine root store; add {Path} to Trusted Root Certification Authorities by hand.", ownCrtPath);
+            }
             return;
         }
 
