@@ -83,6 +83,7 @@ app.MapStatusEndpoints();
 app.MapOperationEndpoints();
 app.MapFolderEndpoints();
 app.MapLiveImportEndpoints();
+app.MapImportArtifactEndpoints();
 app.MapControllers();
 
 app.Run();
