@@ -39,6 +39,7 @@ services.AddSingleton<IBackupOperationExecutor, BackupOperationExecutor>();
 services.AddSingleton<IVirtualDiskOperationExecutor, VirtualDiskOperationExecutor>();
 
 services.Configure<DatabaseDiscoveryConfiguration>(builder.Configuration.GetSection(DatabaseDiscoveryConfiguration.SectionName));
+services.AddSingleton<IDatabaseDiscoveryService, SqlServerDiscoveryService>();
 services.AddSingleton<IDatabaseDiscoveryService, MySqlDiscoveryService>();
 services.AddSingleton<IDatabaseDiscoveryService, PostgreSqlDiscoveryService>();
 services.AddSingleton<IDatabaseDiscoveryService, OracleDiscoveryService>();
@@ -83,6 +84,7 @@ app.MapStatusEndpoints();
 app.MapOperationEndpoints();
 app.MapFolderEndpoints();
 app.MapLiveImportEndpoints();
+app.MapSqlDiscoveryEndpoints();
 app.MapControllers();
 
 app.Run();
