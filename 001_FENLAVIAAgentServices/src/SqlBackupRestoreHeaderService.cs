@@ -93,9 +93,8 @@ namespace FENLAVIA.Agent.Services {
                     }
                     // Extract BackupType
                     if (reader.HasColumn("BackupType") && !reader.IsDBNull(reader.GetOrdinal("BackupType"))) {
-                        // GetByte requires the column to arrive as a tinyint; any other type
-                        // throws and ends up in the general catch as null.
-                        var backupType = reader.GetByte(reader.GetOrdinal("BackupType"));
+                        // BackupType arrives as a smallint.
+                        var backupType = reader.GetInt16(reader.GetOrdinal("BackupType"));
                         info.BackupTypeCode = backupType;
                         // Codes outside the mapped set still keep their raw value in
                         // BackupTypeCode, while the name becomes "Unknown".
@@ -207,9 +206,9 @@ namespace FENLAVIA.Agent.Services {
                 var fileCount = 0;
                 while (await reader.ReadAsync()) {
                     if (reader.HasColumn("Size") && !reader.IsDBNull(reader.GetOrdinal("Size"))) {
-                        // Size is read as bigint. Summing is unchecked, so an extreme total could
-                        // wrap without any error.
-                        var fileSize = reader.GetInt64(reader.GetOrdinal("Size"));
+                        // Size arrives as numeric(20,0). Summing is unchecked, so an extreme total
+                        // could wrap without any error.
+                        var fileSize = (long)reader.GetDecimal(reader.GetOrdinal("Size"));
                         totalSize += fileSize;
                         fileCount++;
                         // This check avoids the extra column lookups when trace logging is off.
