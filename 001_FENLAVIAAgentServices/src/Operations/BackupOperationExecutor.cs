@@ -100,17 +100,7 @@ public class BackupOperationExecutor : IBackupOperationExecutor
                 connStrBuilder.IntegratedSecurity = true;
             }
 
-            // Escape identifier and literal before building the BACKUP statement
-            var safeDatabaseName = databaseName.Replace("]", "]]");
-            var safeBackupFilePath = backupFilePath.Replace("'", "''");
-
-            // Generate BACKUP DATABASE SQL command
-            var backupSql = backupType.ToUpperInvariant() switch
-            {
-                "DIFFERENTIAL" => $"BACKUP DATABASE [{safeDatabaseName}] TO DISK = N'{safeBackupFilePath}' WITH DIFFERENTIAL, NOFORMAT, INIT, SKIP, STATS = 10",
-                "LOG" => $"BACKUP LOG [{safeDatabaseName}] TO DISK = N'{safeBackupFilePath}' WITH NOFORMAT, INIT, SKIP, STATS = 10",
-                _ => $"BACKUP DATABASE [{safeDatabaseName}] TO DISK = N'{safeBackupFilePath}' WITH NOFORMAT, INIT, SKIP, STATS = 10"
-            };
+            var backupSql = BuildBackupSql(backupType, databaseName, backupFilePath);
 
             long backupSizeBytes = 0;
 
@@ -190,6 +180,24 @@ public class BackupOperationExecutor : IBackupOperationExecutor
             _logger.LogError(ex, "Error during database backup operation");
             throw;
         }
+    }
+
+    /// <summary>
+    /// Builds the BACKUP statement for a backup type (Differential, Log, anything else Full).
+    /// </summary>
+    internal static string BuildBackupSql(string backupType, string databaseName, string backupFilePath)
+    {
+        // Escape identifier and literal before building the BACKUP statement
+        var safeDatabaseName = databaseName.Replace("]", "]]");
+        var safeBackupFilePath = backupFilePath.Replace("'", "''");
+
+        // Generate BACKUP DATABASE SQL command
+        return backupType.ToUpperInvariant() switch
+        {
+            "DIFFERENTIAL" => $"BACKUP DATABASE [{safeDatabaseName}] TO DISK = N'{safeBackupFilePath}' WITH DIFFERENTIAL, NOFORMAT, INIT, SKIP, STATS = 10",
+            "LOG" => $"BACKUP LOG [{safeDatabaseName}] TO DISK = N'{safeBackupFilePath}' WITH NOFORMAT, INIT, SKIP, STATS = 10",
+            _ => $"BACKUP DATABASE [{safeDatabaseName}] TO DISK = N'{safeBackupFilePath}' WITH NOFORMAT, INIT, SKIP, STATS = 10"
+        };
     }
 
     public async Task<object> ExecuteScanBackupFilesAsync(int operationId, object parameters)
