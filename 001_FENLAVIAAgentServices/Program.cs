@@ -49,6 +49,7 @@ services.AddSingleton<IBackupOperationExecutor, BackupOperationExecutor>();
 services.AddSingleton<IVirtualDiskOperationExecutor, VirtualDiskOperationExecutor>();
 
 services.Configure<DatabaseDiscoveryConfiguration>(builder.Configuration.GetSection(DatabaseDiscoveryConfiguration.SectionName));
+services.AddSingleton<IDatabaseDiscoveryService, SqlServerDiscoveryService>();
 services.AddSingleton<IDatabaseDiscoveryService, MySqlDiscoveryService>();
 services.AddSingleton<IDatabaseDiscoveryService, PostgreSqlDiscoveryService>();
 services.AddSingleton<IDatabaseDiscoveryService, OracleDiscoveryService>();
@@ -113,6 +114,7 @@ app.MapOperationEndpoints();
 app.MapFolderEndpoints();
 app.MapLiveImportEndpoints();
 app.MapImportArtifactEndpoints();
+app.MapSqlDiscoveryEndpoints();
 app.MapControllers();
 
 app.Run();
