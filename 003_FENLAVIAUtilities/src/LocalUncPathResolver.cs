@@ -43,12 +43,12 @@ public static class LocalUncPathResolver
     }
 
     /// <summary>
-    /// The local folder of a share on this host: the administrative shares (C$, D$, ...) directly;
+    /// The local folder of a share on this host: on Windows the administrative shares (C$, D$, ...) directly;
     /// other shares from the Windows share list or, elsewhere, from Samba's configuration.
     /// </summary>
     internal static string? GetShareFolder(string share)
     {
-        if (share.Length == 2 && share[1] == '$' && char.IsLetter(share[0]))
+        if (OperatingSystem.IsWindows() && share.Length == 2 && share[1] == '$' && char.IsLetter(share[0]))
         {
             return share[0] + @":\";
         }

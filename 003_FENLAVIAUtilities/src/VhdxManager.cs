@@ -27,7 +27,7 @@ public class VhdxManager : IVhdxManager
         _useCrossPlatformMount = configuration?.GetValue<bool>("VhdxMounting:UseCrossPlatformMount") ?? false;
         // Missing settings mean: no forced cross-platform mounting, but on non-Windows the
         // cross-platform path is preferred by default.
-        _preferCrossPlatformOnLinux = configuration?.GetValue<bool>("VhdxMounting:PreferCrossPlatformOnLinux") ?? true;
+        _preferCrossPlatformOnLinux = configuration?.GetValue("VhdxMounting:PreferCrossPlatformOnLinux", true) ?? true;
     }
 
     /// <summary>
