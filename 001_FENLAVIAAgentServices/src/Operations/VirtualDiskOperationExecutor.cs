@@ -264,7 +264,7 @@ namespace FENLAVIA.Agent.Services.Operations
                 try
                 {
                     var headerInfo = databaseManagement.GetBackupHeaderInfo(backupFilePath);
-                    originalDatabaseName = headerInfo.databaseName ?? databaseName;
+                    originalDatabaseName = headerInfo.databaseName is { Length: > 0 } and not "Unknown" ? headerInfo.databaseName : databaseName;
                     sqlServerVersion = headerInfo.version;
                     sqlServerEdition = headerInfo.edition;
                     
