@@ -12,8 +12,8 @@ namespace FENLAVIA.Agent.Services;
 /// </summary>
 /// <remarks>
 /// The image is built without the virtual-disk mount code. On Linux the snapshot's files are
-/// copied into a staging folder, "mkfs.ext4 -d" writes them into a raw ext4 image, and qemu-img
-/// converts that to the preferred format. On Windows PowerShell creates, formats and mounts a
+/// copied into a staging folder, sfdisk gives a raw image a GPT partition, "mkfs.ext4 -d" writes
+/// them into an ext4 file system on it, and qemu-img converts that to the preferred format. On Windows PowerShell creates, formats and mounts a
 /// VHDX (New-VHD, Mount-VHD) and the files are copied onto its volume.
 /// </remarks>
 public class ShadowCopyService : IShadowCopyService
@@ -224,7 +224,7 @@ public class ShadowCopyService : IShadowCopyService
         }
     }
 
-    private static async Task BuildExt4ImageAsync(List<string> files, string imagePath, IImageFormatService format, CancellationToken cancellationToken)
+    internal static async Task BuildExt4ImageAsync(List<string> files, string imagePath, IImageFormatService format, CancellationToken cancellationToken)
     {
         var staging = Directory.CreateDirectory(imagePath + ".staging").FullName;
         var rawPath = format.Format == "RAW" ? imagePath : imagePath + ".raw";
@@ -234,7 +234,16 @@ public class ShadowCopyService : IShadowCopyService
             {
                 await Task.Run(() => File.Copy(file, Path.Combine(staging, Path.GetFileName(file))), cancellationToken);
             }
-            await RunAsync("mkfs.ext4", cancellationToken, "-q", "-F", "-d", staging, rawPath, $"{GetImageSize(files) / 1024}k");
+            // A GPT partition from 1 MiB holds the file system, as mount_vdisk expects; the last MiB
+            // leaves room for the backup GPT.
+            const long MiB = 1024 * 1024;
+            var size = GetImageSize(files);
+            await using (var raw = File.Create(rawPath))
+            {
+                raw.SetLength(size + 2 * MiB);
+            }
+            await RunAsync("sfdisk", $"label: gpt\nstart=2048, size={size / 512}, type=L\n", cancellationToken, "--quiet", rawPath);
+            await RunAsync("mkfs.ext4", cancellationToken, "-q", "-F", "-E", $"offset={MiB}", "-d", staging, rawPath, $"{size / 1024}k");
             if (rawPath != imagePath)
             {
                 await RunAsync("qemu-img", cancellationToken, "convert", "-f", "raw", "-O", format.Format.ToLowerInvariant(), rawPath, imagePath);
@@ -289,10 +298,15 @@ public class ShadowCopyService : IShadowCopyService
         => RunAsync("powershell", cancellationToken, "-NoProfile", "-NonInteractive", "-EncodedCommand",
             Convert.ToBase64String(Encoding.Unicode.GetBytes("$ErrorActionPreference = 'Stop'; $ProgressPreference = 'SilentlyContinue'; " + script)));
 
-    private static async Task<string> RunAsync(string fileName, CancellationToken cancellationToken, params string[] arguments)
+    private static Task<string> RunAsync(string fileName, CancellationToken cancellationToken, params string[] arguments)
+        => RunAsync(fileName, null, cancellationToken, arguments);
+
+    /// <summary>Runs a program with the input, if any, on its standard input.</summary>
+    private static async Task<string> RunAsync(string fileName, string? input, CancellationToken cancellationToken, params string[] arguments)
     {
         var startInfo = new ProcessStartInfo(fileName)
         {
+            RedirectStandardInput = input != null,
             RedirectStandardOutput = true,
             RedirectStandardError = true,
             UseShellExecute = false
@@ -303,6 +317,11 @@ public class ShadowCopyService : IShadowCopyService
         }
 
         using var process = Process.Start(startInfo)!;
+        if (input != null)
+        {
+            await process.StandardInput.WriteAsync(input);
+            process.StandardInput.Close();
+        }
         var output = process.StandardOutput.ReadToEndAsync(cancellationToken);
         var error = process.StandardError.ReadToEndAsync(cancellationToken);
         await process.WaitForExitAsync(cancellationToken);

@@ -185,8 +185,14 @@ public sealed class LiveImportOrchestrator : ILiveImportOrchestrator
                         _guard.EnsureSafe(sinkInfo.CredentialSetupTSql);
                         sql = sinkInfo.CredentialSetupTSql + Environment.NewLine + sql;
                     }
+                    // T-SQL cannot carry the SMB share's logon, so it is shown beside the statement.
+                    var waiting = "Waiting for manual BACKUP. Run the displayed T-SQL on the source SQL Server.";
+                    if (sink is SmbSink smb)
+                    {
+                        waiting += $" Its service account logs on to the SMB share on port {smb.Port} as {sinkInfo.AccessKeyOrUsername} with password {sinkInfo.SecretKeyOrPassword}.";
+                    }
                     progress?.Report(new LiveImportProgressUpdate(
-                        "Waiting for manual BACKUP. Run the displayed T-SQL on the source SQL Server.",
+                        waiting,
                         15, null, null,
                         ManualBackupTsql: sql));
                 }

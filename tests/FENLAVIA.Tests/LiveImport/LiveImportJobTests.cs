@@ -6,8 +6,8 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using System.Text.RegularExpressions;
+using FENLAVIA.Agent.Services;
 using FENLAVIA.Agent.Services.LiveImport.Probe;
-using FENLAVIA.Agent.Services.LiveImport.Sinks;
 using FENLAVIA.Agent.Services.LiveImport.Tls;
 using FENLAVIA.Tests.Agent;
 using Microsoft.AspNetCore.Hosting;
@@ -16,7 +16,6 @@ using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.AspNetCore.TestHost;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Logging.Abstractions;
 using SMBLibrary;
 using SMBLibrary.Client;
 
@@ -24,7 +23,7 @@ namespace FENLAVIA.Tests.LiveImport;
 
 /// <summary>
 /// The live-import jobs as Program joins them: the probe endpoint, an S3 import driven by boto3 as
-/// BACKUP TO URL would, the SMB sink driven by SMBLibrary's client, and fetch_remote_artifact.
+/// BACKUP TO URL would, an SMB import driven by SMBLibrary's client, and fetch_remote_artifact.
 /// </summary>
 public class LiveImportJobTests
 {
@@ -99,43 +98,43 @@ public class LiveImportJobTests
     }
 
     [Fact]
-    public async Task SmbSinkReceivesAFileWrittenOverSmbAndCompletesOnClose()
+    public async Task ManualSmbImportShowsTheShareLogonAndTakesTheFileWrittenThere()
     {
-        var path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "Sales.bak");
+        var destination = Path.Combine(Directory.CreateTempSubdirectory().FullName, "Sales.vhdx");
         var data = RandomNumberGenerator.GetBytes(3_000_000);
-        await using var sink = new SmbSink(port: 4445, logger: NullLogger<SmbSink>.Instance);
-        var info = await sink.OpenAsync(new SinkOpenRequest(path, null, "import1"), default);
-
-        var intruder = new PortSmbClient();
-        Assert.True(intruder.Connect(4445));
-        Assert.Equal(NTStatus.STATUS_LOGON_FAILURE, intruder.Login("", info.AccessKeyOrUsername, "wrong"));
-        intruder.Disconnect();
-
-        var client = new PortSmbClient();
-        Assert.True(client.Connect(4445));
-        Assert.Equal(NTStatus.STATUS_SUCCESS, client.Login("", info.AccessKeyOrUsername, info.SecretKeyOrPassword));
-        var share = client.TreeConnect(info.DeviceTarget.Split('\\')[3], out var status);
-        Assert.Equal(NTStatus.STATUS_SUCCESS, status);
-        async Task<SinkCompletionResult> WriteAndCloseAsync()
+        await using var factory = new AgentFactory().WithWebHostBuilder(b =>
+            b.ConfigureTestServices(s => s.AddSingleton<ILiveSourceProbeService, ReadOnlyLoginProbe>()));
+        var client = factory.CreateClient();
+        var start = await client.PostAsJsonAsync("/api/operations/start", new
         {
-            Assert.Equal(NTStatus.STATUS_SUCCESS, share.CreateFile(out var handle, out _, "Sales.bak", AccessMask.GENERIC_WRITE | AccessMask.SYNCHRONIZE,
-                SMBLibrary.FileAttributes.Normal, ShareAccess.None, CreateDisposition.FILE_OVERWRITE_IF, CreateOptions.FILE_NON_DIRECTORY_FILE | CreateOptions.FILE_SYNCHRONOUS_IO_ALERT, null));
-            for (var offset = 0; offset < data.Length; offset += (int)client.MaxWriteSize)
-            {
-                share.WriteFile(out _, handle, offset, data[offset..Math.Min(data.Length, offset + (int)client.MaxWriteSize)]);
-            }
-            var completion = sink.WaitForCompletionAsync(default);
-            Assert.False(completion.IsCompleted);
-            share.CloseFile(handle);
-            return await completion.WaitAsync(TimeSpan.FromSeconds(10));
-        }
+            operationName = "restore_database_to_vhdx",
+            parameters = new { vhdxPath = destination, liveSource = new { server = "127.0.0.1", databaseName = "Sales", transport = "SMB", manualBackupMode = true } }
+        });
+        var id = (await start.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("operationId").GetInt32();
+        var shown = (await PollAsync(client, id, p => p.GetProperty("progress").GetProperty("manualBackupTsql").GetString() is not null)).GetProperty("progress");
+        var target = Regex.Match(shown.GetProperty("manualBackupTsql").GetString()!, @"^BACKUP DATABASE \[Sales\] TO DISK = N'\\\\[^\\]+\\(\w+)\\([\w.]+)'");
+        var logon = Regex.Match(shown.GetProperty("statusMessage").GetString()!, @"on port (\d+) as (\w+) with password (\w+)\.");
+        Assert.True(target.Success && logon.Success, shown.ToString());
 
-        // A second wait is a retry: it waits for the next upload.
-        Assert.True((await WriteAndCloseAsync()).Success);
-        Assert.True((await WriteAndCloseAsync()).Success);
-        client.Disconnect();
-        await sink.DisposeAsync();
-        Assert.Equal(data, File.ReadAllBytes(path));
+        var smb = new PortSmbClient();
+        Assert.True(smb.Connect(int.Parse(logon.Groups[1].Value)));
+        Assert.Equal(NTStatus.STATUS_LOGON_FAILURE, smb.Login("", logon.Groups[2].Value, "wrong"));
+        Assert.Equal(NTStatus.STATUS_SUCCESS, smb.Login("", logon.Groups[2].Value, logon.Groups[3].Value));
+        var share = smb.TreeConnect(target.Groups[1].Value, out var status);
+        Assert.Equal(NTStatus.STATUS_SUCCESS, status);
+        Assert.Equal(NTStatus.STATUS_SUCCESS, share.CreateFile(out var handle, out _, target.Groups[2].Value, AccessMask.GENERIC_WRITE | AccessMask.SYNCHRONIZE,
+            SMBLibrary.FileAttributes.Normal, ShareAccess.None, CreateDisposition.FILE_OVERWRITE_IF, CreateOptions.FILE_NON_DIRECTORY_FILE | CreateOptions.FILE_SYNCHRONOUS_IO_ALERT, null));
+        for (var offset = 0; offset < data.Length; offset += (int)smb.MaxWriteSize)
+        {
+            share.WriteFile(out _, handle, offset, data[offset..Math.Min(data.Length, offset + (int)smb.MaxWriteSize)]);
+        }
+        share.CloseFile(handle);
+
+        var result = (await PollAsync(client, id, p => p.GetProperty("status").GetString() == "succeeded")).GetProperty("result");
+        smb.Disconnect();
+        Assert.True(result.GetProperty("success").GetBoolean(), result.ToString());
+        Assert.Equal("SMB", result.GetProperty("audit").GetProperty("transport").GetString());
+        Assert.Equal(data, File.ReadAllBytes(destination));
     }
 
     [Fact]
@@ -168,6 +167,9 @@ public class LiveImportJobTests
         Assert.Equal(File.ReadAllBytes(source), File.ReadAllBytes(Path.Combine(dir, "copy.bak")));
         Assert.Contains("401", (await FetchAsync("other-key", certificate.GetCertHashString(HashAlgorithmName.SHA256), "a.bak")).GetProperty("error").GetString());
         Assert.False((await FetchAsync("peer-key", new string('0', 64), "b.bak")).GetProperty("success").GetBoolean());
+        // A key issued at enrollment replaces the configured one.
+        factory.Services.GetRequiredService<IAgentApiKeyProvider>().Set("issued-key");
+        Assert.True((await FetchAsync("issued-key", certificate.GetCertHashString(HashAlgorithmName.SHA256), "c.bak")).GetProperty("success").GetBoolean());
     }
 
     private static async Task<JsonElement> PollAsync(HttpClient client, int id, Func<JsonElement, bool> done)

@@ -30,6 +30,8 @@ public sealed class SmbSink : IBackupSink
         _logger = logger;
     }
 
+    public int Port => _port;
+
     public long BytesReceived => Interlocked.Read(ref _bytesReceived);
 
     public event EventHandler<SinkThroughputSample>? ThroughputSample;

@@ -1,5 +1,6 @@
 using System.Security.Cryptography;
 using System.Text;
+using FENLAVIA.Agent.Services;
 
 namespace FENLAVIA.Agent.Endpoints;
 
@@ -11,10 +12,10 @@ internal static class ImportArtifactEndpoints
 {
     internal static void MapImportArtifactEndpoints(this IEndpointRouteBuilder app)
     {
-        // An agent without a configured API key serves nothing.
-        app.MapGet("/api/files/import-artifact", (string? path, HttpRequest request, IConfiguration configuration) =>
+        // An agent without an API key (configured or issued at enrollment) serves nothing.
+        app.MapGet("/api/files/import-artifact", (string? path, HttpRequest request, IAgentApiKeyProvider apiKeyProvider) =>
         {
-            var apiKey = configuration["ApiAuth:ApiKey"];
+            var apiKey = apiKeyProvider.ApiKey;
             if (string.IsNullOrEmpty(apiKey) || !CryptographicOperations.FixedTimeEquals(
                     Encoding.UTF8.GetBytes(request.Headers["X-Api-Key"].ToString()), Encoding.UTF8.GetBytes(apiKey)))
             {
