@@ -13,12 +13,14 @@ namespace FENLAVIA.Agent.Services;
 /// <remarks>
 /// The image is built without the virtual-disk mount code. On Linux the snapshot's files are
 /// copied into a staging folder, sfdisk gives a raw image a GPT partition, "mkfs.ext4 -d" writes
-/// them into an ext4 file system on it, and qemu-img converts that to the preferred format. On Windows PowerShell creates, formats and mounts a
-/// VHDX (New-VHD, Mount-VHD) and the files are copied onto its volume.
+/// them into an ext4 file system on it, and qemu-img converts that to the preferred format. On
+/// Windows PowerShell creates, formats and mounts a VHDX (New-VHD, Mount-VHD) and the files are
+/// copied onto its volume.
 /// </remarks>
 public class ShadowCopyService : IShadowCopyService
 {
     private const string TimestampFormat = "yyyyMMdd_HHmmss";
+    private const long MiB = 1024 * 1024;
 
     private readonly ILogger<ShadowCopyService> _logger;
     private readonly IHostOsService _hostOsService;
@@ -236,7 +238,6 @@ public class ShadowCopyService : IShadowCopyService
             }
             // A GPT partition from 1 MiB holds the file system, as mount_vdisk expects; the last MiB
             // leaves room for the backup GPT.
-            const long MiB = 1024 * 1024;
             var size = GetImageSize(files);
             await using (var raw = File.Create(rawPath))
             {
@@ -284,7 +285,6 @@ public class ShadowCopyService : IShadowCopyService
     private static long GetImageSize(List<string> files)
     {
         var total = files.Sum(f => new FileInfo(f).Length);
-        const long MiB = 1024 * 1024;
         return (total + total / 10 + 64 * MiB + MiB - 1) / MiB * MiB;
     }
 
