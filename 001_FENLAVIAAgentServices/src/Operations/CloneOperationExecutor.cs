@@ -82,6 +82,8 @@ public class CloneOperationExecutor : ICloneOperationExecutor {
                     _logger.LogInformation("Successfully mounted clone VHDX to '{MountPath}'", mountPath);
                 } catch (Exception mountEx) {
                     _logger.LogError(mountEx, "Failed to mount clone VHDX to '{MountPath}'", mountPath);
+                    _virtualDiskUtils.DismountVirtualDisk(cloneVhdxPath);
+                    File.Delete(cloneVhdxPath);
                     throw;
                 }
             }
@@ -218,6 +220,8 @@ public class CloneOperationExecutor : ICloneOperationExecutor {
                     _logger.LogInformation("Successfully mounted clone VHDX to '{MountPath}'", mountPath);
                 } catch (Exception mountEx) {
                     _logger.LogError(mountEx, "Failed to mount clone VHDX to '{MountPath}'", mountPath);
+                    _virtualDiskUtils.DismountVirtualDisk(cloneVhdxPath);
+                    File.Delete(cloneVhdxPath);
                     throw new InvalidOperationException($"Failed to mount clone VHDX: {mountEx.Message}", mountEx);
                 }
             }

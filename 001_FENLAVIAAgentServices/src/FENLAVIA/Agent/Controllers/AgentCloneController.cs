@@ -50,7 +50,6 @@ public class AgentCloneController : ControllerBase
         var result = new CloneMountAuditResult
         {
             TaskId = request.TaskId,
-            CompletedAtUtc = DateTime.UtcNow,
             Results = new List<CloneMountActionResult>(),
             Errors = new List<string>()
         };
@@ -65,6 +64,8 @@ public class AgentCloneController : ControllerBase
                 result.Errors.Add($"Clone {clone.CloneName}: {actionResult.Error}");
             }
         }
+
+        result.CompletedAtUtc = DateTime.UtcNow;
 
         _logger.LogInformation(
             "Clone mount audit completed. TaskId={TaskId}, TotalClones={Total}, Errors={ErrorCount}",
@@ -213,10 +214,7 @@ public class AgentCloneController : ControllerBase
                     "Attaching database {DatabaseName} to {SqlInstance}",
                     request.Clone.DatabaseName, request.Clone.SqlInstance);
 
-                // Use resolved local path for SQL attach operations (requires local paths)
-                var resolvedMountFolder = FENLAVIA.Utilities.LocalUncPathResolver.ResolveToLocalPath(targetMountFolder);
-                var mdfPath = Path.Combine(resolvedMountFolder, $"{request.Clone.SourceDatabaseName}.mdf");
-                var ldfPath = Path.Combine(resolvedMountFolder, $"{request.Clone.SourceDatabaseName}_log.ldf");
+                var (mdfPath, ldfPath) = GetDatabaseFilePaths(request.Clone, targetMountFolder);
 
                 var attached = await _sqlDatabaseManager.AttachAsync(
                     request.Clone.SqlInstance,
@@ -328,6 +326,7 @@ public class AgentCloneController : ControllerBase
                         await EnsureCloneCleanedUpAsync(clone, actionResult);
                     }
 
+                    actionResult.IsMountedAfter = await _vhdxManager.IsMountedAsync(clone.VhdxPath);
                     actionResult.Error = null; // Clear error on successful retry
                 }
                 catch (Exception retryEx)
@@ -416,9 +415,8 @@ public class AgentCloneController : ControllerBase
                     // Normal attached state - just detach
                     try
                     {
-                        await _sqlDatabaseManager.DetachAsync(
+                        actionResult.DatabaseDetached = await _sqlDatabaseManager.DetachAsync(
                             clone.SqlInstance, clone.DatabaseName, clone.Username, clone.Password);
-                        actionResult.DatabaseDetached = true;
                     }
                     catch (Exception detachEx)
                     {
@@ -470,6 +468,12 @@ public class AgentCloneController : ControllerBase
             var detached = await _sqlDatabaseManager.DetachAsync(
                 clone.SqlInstance, clone.DatabaseName, clone.Username, clone.Password);
             actionResult.DatabaseDetached = detached;
+
+            if (!detached)
+            {
+                throw new InvalidOperationException(
+                    $"Failed to detach database {clone.DatabaseName}");
+            }
         }
 
         // Dismount VHDX if mounted somewhere
