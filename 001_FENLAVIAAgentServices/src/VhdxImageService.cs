@@ -1,3 +1,4 @@
+using System.Buffers.Binary;
 using System.Collections.Generic;
 using Microsoft.Extensions.Logging;
 using System;
@@ -14,6 +15,9 @@ namespace FENLAVIA.Agent.Services
     public class VhdxImageService : IImageFormatService
     {
         private readonly ILogger<VhdxImageService> _logger;
+
+        private static readonly Guid VhdxMetadataRegion = new("8B7CA206-4790-4B9A-B8FE-575F050F886E");
+        private static readonly Guid VhdxVirtualDiskSize = new("2FA54224-CD1B-4876-B211-5DBED83BF4B8");
 
         public string Format => "VHDX";
         public string FileExtension => ".vhdx";
@@ -232,11 +236,12 @@ namespace FENLAVIA.Agent.Services
                     return null;
                 }
 
-                if (buffer.Length > 24)
+                if (Encoding.ASCII.GetString(buffer, 0, 8) == "conectix")
                 {
-                    // Read bytes 24-31 as a big-endian value
+                    // A VHD begins with a copy of its footer, whose current size (bytes 48-55) is
+                    // the virtual size as a big-endian value
                     var sizeBytes = new byte[8];
-                    Array.Copy(buffer, 24, sizeBytes, 0, 8);
+                    Array.Copy(buffer, 48, sizeBytes, 0, 8);
                     
                     // The stored value is big-endian, so on little-endian hosts the bytes are
                     // reversed before BitConverter reads them. Bytes 00 00 00 01 00 00 00 00 give
@@ -250,6 +255,31 @@ namespace FENLAVIA.Agent.Services
                     // negative.
                     var virtualSize = BitConverter.ToInt64(sizeBytes, 0);
                     return virtualSize;
+                }
+                
+                // A VHDX keeps the virtual size as the little-endian VirtualDiskSize item of its
+                // metadata region, which the region table at 192 KiB locates. A short read throws
+                // and yields null.
+                var table = new byte[64 * 1024];
+                file.Position = 192 * 1024;
+                await file.ReadExactlyAsync(table, cancellationToken);
+                for (var entry = 16; entry < 16 + BinaryPrimitives.ReadInt32LittleEndian(table.AsSpan(8, 4)) * 32; entry += 32)
+                {
+                    if (new Guid(table.AsSpan(entry, 16)) == VhdxMetadataRegion)
+                    {
+                        var region = BinaryPrimitives.ReadInt64LittleEndian(table.AsSpan(entry + 16, 8));
+                        file.Position = region;
+                        await file.ReadExactlyAsync(table, cancellationToken);
+                        for (var item = 32; item < 32 + BinaryPrimitives.ReadUInt16LittleEndian(table.AsSpan(10, 2)) * 32; item += 32)
+                        {
+                            if (new Guid(table.AsSpan(item, 16)) == VhdxVirtualDiskSize)
+                            {
+                                file.Position = region + BinaryPrimitives.ReadUInt32LittleEndian(table.AsSpan(item + 16, 4));
+                                await file.ReadExactlyAsync(buffer, 0, 8, cancellationToken);
+                                return BinaryPrimitives.ReadInt64LittleEndian(buffer.AsSpan(0, 8));
+                            }
+                        }
+                    }
                 }
                 
                 return null;

@@ -980,7 +980,7 @@ public class BackupOperationExecutor : IBackupOperationExecutor
         {
             foreach (var propertyName in propertyNames)
             {
-                if (jsonElement.TryGetProperty(propertyName, out var value))
+                if (jsonElement.ValueKind == JsonValueKind.Object && jsonElement.TryGetProperty(propertyName, out var value))
                 {
                     return value.GetString() ?? "";
                 }
@@ -1013,11 +1013,11 @@ public class BackupOperationExecutor : IBackupOperationExecutor
                     }
                 }
                 
-                return parameters.ToString() ?? "";
+                return "";
             }
             catch
             {
-                return parameters.ToString() ?? "";
+                return "";
             }
         }
         
@@ -1030,7 +1030,7 @@ public class BackupOperationExecutor : IBackupOperationExecutor
         {
             foreach (var propertyName in propertyNames)
             {
-                if (jsonElement.TryGetProperty(propertyName, out var value))
+                if (jsonElement.ValueKind == JsonValueKind.Object && jsonElement.TryGetProperty(propertyName, out var value))
                 {
                     return value.GetString();
                 }
@@ -1066,7 +1066,7 @@ public class BackupOperationExecutor : IBackupOperationExecutor
         {
             foreach (var propertyName in propertyNames)
             {
-                if (jsonElement.TryGetProperty(propertyName, out var value))
+                if (jsonElement.ValueKind == JsonValueKind.Object && jsonElement.TryGetProperty(propertyName, out var value))
                 {
                     return value.ValueKind switch
                     {

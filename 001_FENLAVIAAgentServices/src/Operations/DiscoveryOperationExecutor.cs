@@ -539,8 +539,8 @@ ORDER BY d.name";
             foreach (var propertyName in propertyNames)
             {
                 // TryGetProperty throws InvalidOperationException when the element is not an
-                // object, for example an array or a number. That exception reaches the caller.
-                if (jsonElement.TryGetProperty(propertyName, out var value))
+                // object, so other kinds, such as a bare string, skip the lookup.
+                if (jsonElement.ValueKind == JsonValueKind.Object && jsonElement.TryGetProperty(propertyName, out var value))
                     return value.GetString() ?? "";
             }
 
@@ -570,15 +570,15 @@ ORDER BY d.name";
                     if (root.TryGetProperty(propertyName, out var value))
                         return value.GetString() ?? "";
                 }
-                // When no named property exists, the object's ToString text is returned as the
-                // path. For an anonymous object that is its "{ ... }" rendering.
-                return parameters.ToString() ?? "";
+                // When no named property exists, "" is returned so the caller's blank-path check
+                // reports the problem.
+                return "";
             }
             catch
             {
                 // This is reached when the serialized root is not an object, for example a number,
-                // and TryGetProperty throws.
-                return parameters.ToString() ?? "";
+                // and TryGetProperty throws, or when the path value is not a string.
+                return "";
             }
         }
 

@@ -47,6 +47,9 @@ public class BackupOperationTests : IClassFixture<AgentFactory>
         var files = result.GetProperty("backupFiles").EnumerateArray().ToList();
         Assert.Equal(["sales.bak", "sales.trn"], files.Select(f => f.GetProperty("name").GetString()).Order());
         Assert.Equal("Sales", files.Single(f => f.GetProperty("name").GetString() == "sales.bak").GetProperty("databaseName").GetString());
+
+        var bare = (await RunOperationAsync(_factory.CreateClient(), "scan-backup-files", folder)).GetProperty("result");
+        Assert.Equal(2, bare.GetProperty("totalFiles").GetInt32());
     }
 
     [Theory]

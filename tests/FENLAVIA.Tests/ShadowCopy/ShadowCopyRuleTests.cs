@@ -61,7 +61,8 @@ public class ShadowCopyRuleTests : IClassFixture<AgentFactory>
     [Theory]
     [InlineData("qcow2", "QCOW2", "1048576")]
     [InlineData("raw", "RAW", "1048576")]
-    [InlineData("vhdx", "VHDX", null)]
+    [InlineData("vhdx", "VHDX", "1048576")]
+    [InlineData("vpc", "VHDX", "1079296")]
     public async Task ImageServicesCheckImagesThatQemuImgMakes(string qemuFormat, string format, string? virtualSize)
     {
         var service = _formats.GetService(format);
