@@ -212,10 +212,18 @@ namespace FENLAVIA.Agent.Services {
                             nullIndex += 2;
                         }
                         // nullIndex is 0 only when the first character is already a null. In that
-                        // case the name is empty and DatabaseName stays null.
+                        // case the whole buffer is decoded and trimmed, and a name is kept only if
+                        // something other than nulls is left.
                         if (nullIndex > 0) {
                             // Extract Unicode string
                             info.DatabaseName = Encoding.Unicode.GetString(nameBytes, 0, nullIndex);
+                        }
+                        else {
+                            // Decode the whole buffer and trim trailing nulls
+                            var str = Encoding.Unicode.GetString(nameBytes).TrimEnd('\0');
+                            if (!string.IsNullOrEmpty(str)) {
+                                info.DatabaseName = str;
+                            }
                         }
                     }
                     catch (Exception ex) {
