@@ -169,11 +169,15 @@ internal static class MaskingHelpers
                                         "N'Bristol'", "N'Liverpool'", "N'Edinburgh'", "N'Cardiff'", "N'Belfast'") +
                              $" WHERE {quotedColumn} IS NOT NULL AND LEN(CAST({quotedColumn} AS NVARCHAR(MAX))) > 0",
 
+            // A latitude or longitude column takes one coordinate, which a numeric column also
+            // converts; only a combined column (geolocation, coordinates, latlng) takes the pair.
             "Location" => $"UPDATE {quotedSchema}.{quotedTable} SET {quotedColumn} =" +
                          $" CAST(ABS(CAST(CHECKSUM(NEWID()) AS BIGINT)) % 90 + 10 AS NVARCHAR(2)) + N'.'" +
                          $" + CAST(ABS(CAST(CHECKSUM(NEWID()) AS BIGINT)) % 900000 + 100000 AS NVARCHAR(6))" +
-                         $" + N',' + CAST(ABS(CAST(CHECKSUM(NEWID()) AS BIGINT)) % 90 + 10 AS NVARCHAR(2)) + N'.'" +
-                         $" + CAST(ABS(CAST(CHECKSUM(NEWID()) AS BIGINT)) % 900000 + 100000 AS NVARCHAR(6))" +
+                         (new[] { "geolocation", "coordinates", "latlng" }.Any(p => column.Contains(p, StringComparison.OrdinalIgnoreCase))
+                             ? $" + N',' + CAST(ABS(CAST(CHECKSUM(NEWID()) AS BIGINT)) % 90 + 10 AS NVARCHAR(2)) + N'.'" +
+                               $" + CAST(ABS(CAST(CHECKSUM(NEWID()) AS BIGINT)) % 900000 + 100000 AS NVARCHAR(6))"
+                             : "") +
                          $" WHERE {quotedColumn} IS NOT NULL AND LEN(CAST({quotedColumn} AS NVARCHAR(MAX))) > 0",
 
             _ => maskType switch

@@ -169,6 +169,7 @@ public class ScriptOperationExecutor : IScriptOperationExecutor
             }
 
             var maskedColumns = new List<object>();
+            var failedColumns = new List<string>();
             // One connection is shared by the column scan and every mask statement; the reader is
             // disposed before the updates start, since a second active command would fail without
             // MARS.
@@ -213,12 +214,19 @@ ORDER BY TABLE_SCHEMA, TABLE_NAME, COLUMN_NAME", connection)
             // Apply PII detection rules to columns
             foreach (var col in allColumns)
             {
+                var isDateType = col.DataType == "date" || col.DataType == "datetime" || col.DataType == "datetime2";
+
                 foreach (var (piiType, patterns, maskType) in piiRules)
                 {
                     // Matching is by substring of the column name, case-insensitive, so any name
                     // containing a pattern is overwritten regardless of its actual contents.
                     if (patterns.Any(p => col.Column.Contains(p, StringComparison.OrdinalIgnoreCase)))
                     {
+                        // Date columns only qualify as a date of birth; the other masks are text.
+                        if (isDateType && piiType != "DateOfBirth")
+                        {
+                            break;
+                        }
                         candidateColumns.Add((col.Schema, col.Table, col.Column, piiType, maskType));
                         // Only the first matching rule applies, so rule order from
                         // GetPiiDetectionRules decides the PII type and mask type when a column
@@ -265,22 +273,11 @@ ORDER BY TABLE_SCHEMA, TABLE_NAME, COLUMN_NAME", connection)
                 }
                 catch (Exception colEx)
                 {
-                    // A failure on one column is logged and recorded with zero rows, then the loop
-                    // moves on, so one bad column does not stop the rest; the overall result still
-                    // reports success.
+                    // A failure on one column is logged and recorded as failed, then the loop
+                    // moves on, so one bad column does not stop the rest; the operation then fails.
                     _logger.LogWarning(colEx, "Could not mask column {Schema}.{Table}.{Column}: {Error}",
                         Schema, Table, Column, colEx.Message);
-                    // Failed columns are still added, so totalMasked counts columns attempted
-                    // rather than columns actually changed.
-                    maskedColumns.Add(new
-                    {
-                        schema = Schema,
-                        table = Table,
-                        column = Column,
-                        piiType = PiiType,
-                        maskType = MaskType,
-                        rowsAffected = 0L
-                    });
+                    failedColumns.Add($"{Schema}.{Table}.{Column}: {colEx.Message}");
                 }
 
                 processed++;
@@ -294,6 +291,9 @@ ORDER BY TABLE_SCHEMA, TABLE_NAME, COLUMN_NAME", connection)
                     PercentComplete = pct
                 });
             }
+
+            if (failedColumns.Count > 0)
+                throw new InvalidOperationException($"Could not mask {failedColumns.Count} column(s): {string.Join("; ", failedColumns)}");
 
             await _progressReporter.UpdateOperationProgressAsync(operationId, new OperationProgress
             {
@@ -313,8 +313,8 @@ ORDER BY TABLE_SCHEMA, TABLE_NAME, COLUMN_NAME", connection)
         catch (Exception ex)
         {
             _logger.LogError(ex, "Error during data masking operation");
-            // Rethrown so the caller sees the operation fail; only per-column errors are absorbed
-            // inside the loop.
+            // Rethrown so the caller sees the operation fail; per-column errors are collected in
+            // the loop and fail the operation after it.
             throw;
         }
     }

@@ -291,13 +291,13 @@ namespace FENLAVIA.Agent.Services.Operations
                 var maskingResults = new List<object>();
 
                 Func<string, Task>? maskingCallback = null;
-                if (enableDataMasking && !string.IsNullOrWhiteSpace(serverName))
+                if (enableDataMasking)
                 {
                     maskingCallback = async (string dbName) =>
                     {
                         _logger.LogInformation(
                             "Applying data masking to '{DatabaseName}' on '{ServerName}' before detach",
-                            dbName, serverName);
+                            dbName, actualServerName);
 
                         await _progressReporter.UpdateOperationProgressAsync(operationId, new Models.OperationProgress
                         {
@@ -309,7 +309,7 @@ namespace FENLAVIA.Agent.Services.Operations
                         // Build connection string directly against the restore server.
                         var csb = new Microsoft.Data.SqlClient.SqlConnectionStringBuilder
                         {
-                            DataSource = serverName,
+                            DataSource = actualServerName,
                             InitialCatalog = dbName,
                             TrustServerCertificate = true,
                             ConnectTimeout = 30
@@ -409,7 +409,8 @@ ORDER BY TABLE_SCHEMA, TABLE_NAME, COLUMN_NAME",
                                 _logger.LogWarning(colEx,
                                     "Could not mask column {Schema}.{Table}.{Column}: {Error}",
                                     schema, table, col, colEx.Message);
-                                maskingResults.Add(new { schema, table, column = col, piiType, maskType, rowsAffected = 0L });
+                                // The column stays unmasked, so the restore fails rather than produce the image.
+                                throw;
                             }
                         }
 
@@ -640,8 +641,7 @@ ORDER BY TABLE_SCHEMA, TABLE_NAME, COLUMN_NAME",
                     }
 
                     // Create DatabaseManagement instance for attaching database
-                    var loggerFactory = LoggerFactory.Create(builder => builder.AddConsole());
-                    var databaseManagement = new DatabaseManagement(loggerFactory.CreateLogger<DatabaseManagement>());
+                    var databaseManagement = new DatabaseManagement(_loggerFactory.CreateLogger<DatabaseManagement>());
                     databaseManagement.SetServerConnection(sqlServerInstance ?? "localhost", userName, password);
 
                     var attachResult = databaseManagement.AttachToSQLServer(databaseName, dataFilePath, logFilePath);
@@ -800,9 +800,27 @@ ORDER BY TABLE_SCHEMA, TABLE_NAME, COLUMN_NAME",
 
                     if (dbStatus == null)
                     {
-                        // Database doesn't exist on SQL Server — nothing to detach
+                        // Database doesn't exist on SQL Server — nothing to detach, only dismount
                         warnings.AppendLine($"Database '{databaseName}' not found on SQL Server '{sqlServerInstance}'.");
                         databaseWasDetached = true;
+
+                        if (isMounted)
+                        {
+                            try
+                            {
+                                _virtualDiskUtils.DismountVirtualDisk(diskPath, mountPath);
+                                warnings.AppendLine($"Image '{diskPath}' dismounted successfully.");
+                            }
+                            catch (Exception dismountEx)
+                            {
+                                _logger.LogError(dismountEx, "Failed to dismount image '{DiskPath}'", diskPath);
+                                warnings.AppendLine($"Warning: Failed to dismount image '{diskPath}': {dismountEx.Message}");
+                            }
+                        }
+                        else
+                        {
+                            warnings.AppendLine($"Image '{diskPath}' was not mounted.");
+                        }
                     }
                     else if (dbStatus == Microsoft.SqlServer.Management.Smo.DatabaseStatus.Normal ||
                              dbStatus == Microsoft.SqlServer.Management.Smo.DatabaseStatus.Offline)

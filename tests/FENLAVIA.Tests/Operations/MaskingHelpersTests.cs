@@ -33,6 +33,7 @@ public class MaskingHelpersTests
     [InlineData("Religion", "Nullify", "replace", "UPDATE [s].[t]]x] SET [c] = NULL WHERE [c] IS NOT NULL")]
     [InlineData("Ethnicity", "Redact", "replace", "UPDATE [s].[t]]x] SET [c] = N'***REDACTED***' WHERE [c] IS NOT NULL AND LEN(CAST([c] AS NVARCHAR(MAX))) > 0")]
     [InlineData("Gender", "Redact", "replace", "UPDATE [s].[t]]x] SET [c] = (CASE (ABS(CAST(CHECKSUM(NEWID()) AS BIGINT)) % 4) WHEN 0 THEN N'Male' WHEN 1 THEN N'Female' WHEN 2 THEN N'Non-binary' ELSE N'Prefer not to say' END) WHERE [c] IS NOT NULL")]
+    [InlineData("Location", "Redact", "replace", "UPDATE [s].[t]]x] SET [c] = CAST(ABS(CAST(CHECKSUM(NEWID()) AS BIGINT)) % 90 + 10 AS NVARCHAR(2)) + N'.' + CAST(ABS(CAST(CHECKSUM(NEWID()) AS BIGINT)) % 900000 + 100000 AS NVARCHAR(6)) WHERE [c] IS NOT NULL AND LEN(CAST([c] AS NVARCHAR(MAX))) > 0")]
     public void MaskStatementsFollowModeTypeAndMask(string piiType, string maskType, string mode, string expected)
     {
         Assert.Equal(expected, MaskingHelpers.BuildMaskSql("s", "t]x", "c", maskType, mode, piiType));

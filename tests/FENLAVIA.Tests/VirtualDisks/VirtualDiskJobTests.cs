@@ -73,6 +73,10 @@ public class VirtualDiskJobTests : IClassFixture<AgentFactory>, IDisposable
         Assert.False(File.Exists(P("m/clone.txt")));
         Assert.True((await Run("dismount_database_image", new { diskPath = P("base.vhdx"), mountPath = P("m") })).GetProperty("success").GetBoolean());
         Assert.False(_disks.IsVirtualDiskMounted(P("base.vhdx")));
+        // A database that the server does not list (none answers here) still lets the image be dismounted.
+        await Run("mount_vdisk", disk);
+        await Run("dismount_database_image", new { diskPath = P("base.vhdx"), mountPath = P("m"), databaseName = "db", sqlServerInstance = $"localhost,{FENLAVIA.Tests.Operations.DiscoveryOperationTests.ClosedPort()}" });
+        Assert.False(_disks.IsVirtualDiskMounted(P("base.vhdx")));
         await Run("delete_vhdx", new { diskPath = P("base.vhdx") });
         Assert.False(File.Exists(P("base.vhdx")));
     }
