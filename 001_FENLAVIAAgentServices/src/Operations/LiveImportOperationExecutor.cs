@@ -111,20 +111,28 @@ public class LiveImportOperationExecutor : ILiveImportOperationExecutor
         var orchestrator = scope.ServiceProvider.GetRequiredService<ILiveImportOrchestrator>();
 
         // Progress<T> takes a synchronous Action, so this async lambda runs fire-and-forget.
-        // Reporter calls are not awaited by the orchestrator, may overlap or finish out of order,
-        // and any exception they throw does not reach the try block below.
+        // Reporter calls are not awaited by the orchestrator and may overlap or finish out of
+        // order. Their exceptions cannot reach the try block below, so they are caught and logged
+        // here; one escaping an async void handler would end the process.
         var progress = new Progress<LiveImportProgressUpdate>(async upd =>
         {
-            await _progressReporter.UpdateOperationProgressAsync(operationId, new OperationProgress
+            try
             {
-                PercentComplete = upd.PercentComplete,
-                CurrentPath = upd.Status,
-                StatusMessage = upd.Status,
-                CurrentMegabytesPerSecond = upd.CurrentMbps,
-                EstimatedTimeRemaining = upd.Eta,
-                ManualBackupTsql = upd.ManualBackupTsql,
-                LastUpdated = DateTime.UtcNow
-            });
+                await _progressReporter.UpdateOperationProgressAsync(operationId, new OperationProgress
+                {
+                    PercentComplete = upd.PercentComplete,
+                    CurrentPath = upd.Status,
+                    StatusMessage = upd.Status,
+                    CurrentMegabytesPerSecond = upd.CurrentMbps,
+                    EstimatedTimeRemaining = upd.Eta,
+                    ManualBackupTsql = upd.ManualBackupTsql,
+                    LastUpdated = DateTime.UtcNow
+                });
+            }
+            catch (Exception ex)
+            {
+                _logger.LogWarning(ex, "Live import progress update failed for operation {OperationId}", operationId);
+            }
         });
 
         try

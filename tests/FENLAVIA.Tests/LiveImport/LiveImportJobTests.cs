@@ -122,8 +122,15 @@ public class LiveImportJobTests
         Assert.Equal(NTStatus.STATUS_SUCCESS, smb.Login("", logon.Groups[2].Value, logon.Groups[3].Value));
         var share = smb.TreeConnect(target.Groups[1].Value, out var status);
         Assert.Equal(NTStatus.STATUS_SUCCESS, status);
+        // A Windows client lists the share root with the id-both class.
+        share.CreateFile(out var root, out _, "", AccessMask.GENERIC_READ, SMBLibrary.FileAttributes.Directory, ShareAccess.Read, CreateDisposition.FILE_OPEN, CreateOptions.FILE_DIRECTORY_FILE, null);
+        Assert.Equal(NTStatus.STATUS_NO_MORE_FILES, share.QueryDirectory(out var listing, root, "*", FileInformationClass.FileIdBothDirectoryInformation));
+        share.CloseFile(root);
+        Assert.Equal(target.Groups[2].Value, Assert.IsType<FileIdBothDirectoryInformation>(Assert.Single(listing)).FileName);
         Assert.Equal(NTStatus.STATUS_SUCCESS, share.CreateFile(out var handle, out _, target.Groups[2].Value, AccessMask.GENERIC_WRITE | AccessMask.SYNCHRONIZE,
             SMBLibrary.FileAttributes.Normal, ShareAccess.None, CreateDisposition.FILE_OVERWRITE_IF, CreateOptions.FILE_NON_DIRECTORY_FILE | CreateOptions.FILE_SYNCHRONOUS_IO_ALERT, null));
+        // Space reserved ahead of a smaller write is not part of the file.
+        Assert.Equal(NTStatus.STATUS_SUCCESS, share.SetFileInformation(handle, new FileAllocationInformation { AllocationSize = 2 * data.Length }));
         for (var offset = 0; offset < data.Length; offset += (int)smb.MaxWriteSize)
         {
             share.WriteFile(out _, handle, offset, data[offset..Math.Min(data.Length, offset + (int)smb.MaxWriteSize)]);

@@ -90,7 +90,8 @@ public class LiveImportRuleTests
     [InlineData("2,3", false, "not contiguous")]
     [InlineData("1,2,3", false, "never uploaded")]
     [InlineData("1,2", true, "ETag mismatch")]
-    public async Task MultipartCompletionJoinsContiguousMatchingParts(string requested, bool wrongETag, string? failure)
+    [InlineData("1,2", false, "never uploaded", true)]
+    public async Task MultipartCompletionJoinsContiguousMatchingParts(string requested, bool wrongETag, string? failure, bool cancelledRetry = false)
     {
         var parts = new[] { "abc"u8.ToArray(), "def"u8.ToArray() };
         var etags = parts.Select(p => Convert.ToHexString(MD5.HashData(p)).ToLowerInvariant()).ToArray();
@@ -98,6 +99,10 @@ public class LiveImportRuleTests
         for (var i = 0; i < parts.Length; i++)
         {
             await session.WritePartAsync(i + 1, new MemoryStream(parts[i]), default);
+        }
+        if (cancelledRetry)
+        {
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => session.WritePartAsync(2, new MemoryStream(parts[1]), new CancellationToken(true)));
         }
         var list = requested.Split(',').Select(int.Parse)
             .Select(n => new RequestedPart(n, wrongETag ? "00" : $"\"{etags.ElementAtOrDefault(n - 1)}\"")).ToList();

@@ -308,14 +308,10 @@ internal sealed class BackingFileStore : INTFileStore
             lock (_sync) { _backing.SetLength(eof.EndOfFile); }
             return NTStatus.STATUS_SUCCESS;
         }
-        if (information is FileAllocationInformation alloc)
+        if (information is FileAllocationInformation)
         {
-            lock (_sync)
-            {
-                // Allocation requests only grow the file, never shrink it.
-                if (alloc.AllocationSize > _backing.Length)
-                    _backing.SetLength(alloc.AllocationSize);
-            }
+            // Allocation only reserves space; it never moves the end of file, so a preallocation
+            // followed by a smaller write leaves no trailing zeros.
             return NTStatus.STATUS_SUCCESS;
         }
         // These are accepted without effect. A delete request therefore leaves the backing file in
@@ -383,19 +379,41 @@ internal sealed class BackingFileStore : INTFileStore
 
         long length;
         lock (_sync) { length = _backing.Length; }
-        // The search pattern in fileName is ignored. Every listing returns only the backing file.
+        // The search pattern in fileName is ignored. Every listing returns only the backing file,
+        // as an entry of the class the client asked for.
         var fileOnly = BackingFileName;
-        var entry = new FileFullDirectoryInformation
+        QueryDirectoryFileInformation? entry = informationClass switch
         {
-            CreationTime = _createdUtc,
-            LastAccessTime = DateTime.UtcNow,
-            LastWriteTime = DateTime.UtcNow,
-            ChangeTime = DateTime.UtcNow,
-            EndOfFile = length,
-            AllocationSize = length,
-            FileAttributes = FileAttributes.Normal,
-            FileName = fileOnly
+            FileInformationClass.FileDirectoryInformation => new FileDirectoryInformation
+            {
+                CreationTime = _createdUtc, LastAccessTime = DateTime.UtcNow, LastWriteTime = DateTime.UtcNow, ChangeTime = DateTime.UtcNow,
+                EndOfFile = length, AllocationSize = length, FileAttributes = FileAttributes.Normal, FileName = fileOnly
+            },
+            FileInformationClass.FileFullDirectoryInformation => new FileFullDirectoryInformation
+            {
+                CreationTime = _createdUtc, LastAccessTime = DateTime.UtcNow, LastWriteTime = DateTime.UtcNow, ChangeTime = DateTime.UtcNow,
+                EndOfFile = length, AllocationSize = length, FileAttributes = FileAttributes.Normal, FileName = fileOnly
+            },
+            FileInformationClass.FileIdFullDirectoryInformation => new FileIdFullDirectoryInformation
+            {
+                CreationTime = _createdUtc, LastAccessTime = DateTime.UtcNow, LastWriteTime = DateTime.UtcNow, ChangeTime = DateTime.UtcNow,
+                EndOfFile = length, AllocationSize = length, FileAttributes = FileAttributes.Normal, FileId = 1, FileName = fileOnly
+            },
+            FileInformationClass.FileBothDirectoryInformation => new FileBothDirectoryInformation
+            {
+                CreationTime = _createdUtc, LastAccessTime = DateTime.UtcNow, LastWriteTime = DateTime.UtcNow, ChangeTime = DateTime.UtcNow,
+                EndOfFile = length, AllocationSize = length, FileAttributes = FileAttributes.Normal, ShortName = string.Empty, FileName = fileOnly
+            },
+            FileInformationClass.FileIdBothDirectoryInformation => new FileIdBothDirectoryInformation
+            {
+                CreationTime = _createdUtc, LastAccessTime = DateTime.UtcNow, LastWriteTime = DateTime.UtcNow, ChangeTime = DateTime.UtcNow,
+                EndOfFile = length, AllocationSize = length, FileAttributes = FileAttributes.Normal, ShortName = string.Empty, FileId = 1, FileName = fileOnly
+            },
+            FileInformationClass.FileNamesInformation => new FileNamesInformation { FileName = fileOnly },
+            _ => null
         };
+        // Classes not listed return STATUS_INVALID_INFO_CLASS with the empty list.
+        if (entry is null) return NTStatus.STATUS_INVALID_INFO_CLASS;
         result.Add(entry);
         return NTStatus.STATUS_SUCCESS;
     }

@@ -34,6 +34,9 @@ internal sealed class MultipartUploadSession : IAsyncDisposable
         // D6 zero-padding keeps the file names sortable up to 999999. Larger numbers still work
         // but get longer names.
         string path = Path.Combine(PartsDirectory, $"part-{partNumber:D6}.bin");
+        // The earlier record goes before its file is truncated, so a re-send that fails midway
+        // leaves the part missing rather than recorded with a length and ETag its file no longer has.
+        Parts.TryRemove(partNumber, out _);
         await using var fs = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None);
         using var md5 = MD5.Create();
 
@@ -50,8 +53,8 @@ internal sealed class MultipartUploadSession : IAsyncDisposable
         string etag = Convert.ToHexString(md5.Hash!).ToLowerInvariant();
 
         var received = new ReceivedPart(partNumber, total, etag, path);
-        // The indexer overwrites, so a re-sent part keeps the latest length and ETag. It writes to
-        // the same file name, and FileMode.Create truncates the earlier body.
+        // A re-sent part writes to the same file name, and FileMode.Create truncates the earlier
+        // body; only a complete re-send is recorded again.
         Parts[partNumber] = received;
         return received;
     }
