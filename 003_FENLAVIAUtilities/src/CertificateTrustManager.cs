@@ -155,7 +155,16 @@ public class CertificateTrustManager
                     psi.ArgumentList.Add("-i");
                     psi.ArgumentList.Add(tempCertPath);
 
-                    var process = Process.Start(psi);
+                    Process? process = null;
+                    try
+                    {
+                        process = Process.Start(psi);
+                    }
+                    catch (System.ComponentModel.Win32Exception ex)
+                    {
+                        // certutil is not installed; fall through to the .NET store below.
+                        _logger?.LogDebug(ex, "certutil could not be started");
+                    }
                     if (process != null)
                     {
                         // WaitForExit(5000) can return before the process ends; reading ExitCode

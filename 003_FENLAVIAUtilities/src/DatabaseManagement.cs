@@ -101,9 +101,9 @@ public class DatabaseManagement
         }
         catch (Exception ex)
         {
-            // Failures are logged and swallowed, so callers cannot tell a failed backup from a
-            // successful one.
             logger.LogError(ex, $"Database backup failed. ERROR: {ex.Message}");
+            // Rethrows after logging, so the caller sees backup failures.
+            throw;
         }
     }
 
@@ -133,8 +133,9 @@ public class DatabaseManagement
         }
         catch (Exception ex)
         {
-            // Unlike the move variants, this restore swallows errors.
             logger.LogError(ex, $"Database restoration failed. ERROR: {ex.Message}");
+            // Rethrows after logging, like the move variants.
+            throw;
         }
     }
 
@@ -205,10 +206,12 @@ public class DatabaseManagement
                     string logicalName = fileList.Rows[i]["LogicalName"].ToString() ?? string.Empty;
                     string fileType = fileList.Rows[i]["Type"].ToString();
                     string fileExtension = fileType == "D" ? ".mdf" : (fileType == "L" ? ".ldf" : "");
-                    // Every file, including the log, is placed under dataFilePath. For example,
-                    // logical name "Sales" with type D becomes dataFilePath\Sales.mdf, and type L
-                    // becomes dataFilePath\Sales.ldf. Other types get no extension.
-                    string physicalPath = Path.Combine(dataFilePath, logicalName) + fileExtension;
+                    // Log files go under logFilePath when it is given, every other file under
+                    // dataFilePath. For example, logical name "Sales" with type D becomes
+                    // dataFilePath\Sales.mdf, and type L becomes logFilePath\Sales.ldf. Other
+                    // types get no extension.
+                    string targetDirectory = fileType == "L" && !string.IsNullOrEmpty(logFilePath) ? logFilePath : dataFilePath;
+                    string physicalPath = Path.Combine(targetDirectory, logicalName) + fileExtension;
 
                     var relocateFile = new RelocateFile
                     {
@@ -277,12 +280,13 @@ public class DatabaseManagement
             var database = new Database(server, databaseName);
             server.Databases.Add(database);
             database.Create();
-            // Errors, including a database that already exists, are logged and swallowed.
+            // Errors, including a database that already exists, are logged and rethrown.
             logger.LogInformation("Database '" + databaseName + "' created successfully.");
         }
         catch (Exception ex)
         {
             logger.LogError(ex, "Database creation failed. ERROR: " + ex.Message);
+            throw;
         }
     }
 
@@ -425,7 +429,8 @@ public class DatabaseManagement
                     string logicalName = fileList.Rows[i]["LogicalName"]?.ToString() ?? string.Empty;
                     string fileType = fileList.Rows[i]["Type"]?.ToString() ?? string.Empty;
                     string fileExtension = fileType == "D" ? ".mdf" : (fileType == "L" ? ".ldf" : "");
-                    string physicalPath = Path.Combine(dataFilePath, logicalName) + fileExtension;
+                    string targetDirectory = fileType == "L" && !string.IsNullOrEmpty(logFilePath) ? logFilePath : dataFilePath;
+                    string physicalPath = Path.Combine(targetDirectory, logicalName) + fileExtension;
 
                     relocateFiles.Add(new RelocateFile
                     {
@@ -832,21 +837,11 @@ public class DatabaseManagement
             // Prepare file paths collection for attachment
             var attachOptions = new System.Collections.Specialized.StringCollection();
             
-            // Add all data and log files from the data file's directory
-            var dataDirectory = Path.GetDirectoryName(dataFilePath);
-            // Every .mdf, .ndf and .ldf file in the data file's directory is attached, not only
-            // dataFilePath. logFilePath is not consulted. A path with no directory part yields an
-            // empty list.
-            var additionalFiles = dataDirectory != null ? Directory.GetFiles(dataDirectory) : Array.Empty<string>();
-            
-            foreach (var file in additionalFiles)
+            // Only the given data file and, when given, the given log file are attached; other
+            // files in the same folder may belong to other databases.
+            foreach (var file in new[] { dataFilePath, logFilePath })
             {
-                var fileInfo = new FileInfo(file);
-                // The ToLower comparison makes the extension match case-insensitive, for example
-                // ".MDF".
-                if (fileInfo.Extension.ToLower() == ".mdf" || 
-                    fileInfo.Extension.ToLower() == ".ndf" || 
-                    fileInfo.Extension.ToLower() == ".ldf")
+                if (!string.IsNullOrEmpty(file))
                 {
                     attachOptions.Add(file);
                     logger.LogDebug("Including file for attachment: {FilePath}", file);

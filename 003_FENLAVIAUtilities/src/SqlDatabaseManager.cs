@@ -166,26 +166,29 @@ public class SqlDatabaseManager : ISqlDatabaseManager
         {
             _logger.LogInformation("Detaching database: {DatabaseName} from {SqlInstance}", databaseName, sqlInstance);
 
-            // SetServerConnection updates the shared _databaseManagement, so concurrent calls for
-            // different instances can overwrite each other's connection before the detach runs.
+            // SetServerConnection updates the shared _databaseManagement, so the connection is set
+            // and used under a lock on it; concurrent calls for other instances wait their turn.
             return await Task.Run(() =>
             {
                 try
                 {
-                    // Set the server connection for DatabaseManagement
-                    if (!string.IsNullOrWhiteSpace(username))
+                    lock (_databaseManagement)
                     {
-                        // The same whitespace test picks the overload here, but a username with a
-                        // null password still reaches the credentialed overload.
-                        _databaseManagement.SetServerConnection(sqlInstance, username, password);
-                    }
-                    else
-                    {
-                        _databaseManagement.SetServerConnection(sqlInstance);
-                    }
+                        // Set the server connection for DatabaseManagement
+                        if (!string.IsNullOrWhiteSpace(username))
+                        {
+                            // The same whitespace test picks the overload here, but a username with a
+                            // null password still reaches the credentialed overload.
+                            _databaseManagement.SetServerConnection(sqlInstance, username, password);
+                        }
+                        else
+                        {
+                            _databaseManagement.SetServerConnection(sqlInstance);
+                        }
 
-                    // Use the DatabaseManagement class to detach the database
-                    return _databaseManagement.DetachFromSQLServer(databaseName);
+                        // Use the DatabaseManagement class to detach the database
+                        return _databaseManagement.DetachFromSQLServer(databaseName);
+                    }
                 }
                 catch (Exception ex)
                 {
@@ -216,18 +219,22 @@ public class SqlDatabaseManager : ISqlDatabaseManager
             {
                 try
                 {
-                    // Set the server connection for DatabaseManagement
-                    if (!string.IsNullOrWhiteSpace(username))
+                    // The shared instance is locked from setting the connection until it is used.
+                    lock (_databaseManagement)
                     {
-                        _databaseManagement.SetServerConnection(sqlInstance, username, password);
-                    }
-                    else
-                    {
-                        _databaseManagement.SetServerConnection(sqlInstance);
-                    }
+                        // Set the server connection for DatabaseManagement
+                        if (!string.IsNullOrWhiteSpace(username))
+                        {
+                            _databaseManagement.SetServerConnection(sqlInstance, username, password);
+                        }
+                        else
+                        {
+                            _databaseManagement.SetServerConnection(sqlInstance);
+                        }
 
-                    // Use the DatabaseManagement class to attach the database
-                    return _databaseManagement.AttachToSQLServer(databaseName, dataFilePath, logFilePath);
+                        // Use the DatabaseManagement class to attach the database
+                        return _databaseManagement.AttachToSQLServer(databaseName, dataFilePath, logFilePath);
+                    }
                 }
                 catch (Exception ex)
                 {
@@ -293,18 +300,25 @@ public class SqlDatabaseManager : ISqlDatabaseManager
             {
                 try
                 {
-                    // Set the server connection for DatabaseManagement
-                    if (!string.IsNullOrWhiteSpace(username))
+                    // Set the server connection for DatabaseManagement, under the same lock as
+                    // attach and detach so it cannot replace theirs between set and use.
+                    lock (_databaseManagement)
                     {
-                        _databaseManagement.SetServerConnection(sqlInstance, username, password);
-                    }
-                    else
-                    {
-                        _databaseManagement.SetServerConnection(sqlInstance);
+                        if (!string.IsNullOrWhiteSpace(username))
+                        {
+                            _databaseManagement.SetServerConnection(sqlInstance, username, password);
+                        }
+                        else
+                        {
+                            _databaseManagement.SetServerConnection(sqlInstance);
+                        }
                     }
 
-                    // Create a direct SMO Server connection to drop the database
-                    var serverConnection = new ServerConnection(sqlInstance);
+                    // Create a direct SMO Server connection to drop the database, with the SQL
+                    // login when both user name and password are given, as DatabaseManagement does.
+                    var serverConnection = string.IsNullOrEmpty(username) || string.IsNullOrEmpty(password)
+                        ? new ServerConnection(sqlInstance)
+                        : new ServerConnection(sqlInstance, username, password);
 
                     var server = new Server(serverConnection);
 
