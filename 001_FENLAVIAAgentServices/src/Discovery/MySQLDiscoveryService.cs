@@ -145,8 +145,8 @@ public class MySqlDiscoveryService : IDatabaseDiscoveryService
                             service.DisplayName.ToLower().Contains("mysql"))
                         {
                             var instanceName = ExtractInstanceNameFromService(service.ServiceName, service.DisplayName);
-                            // A trailing number in the service name becomes the port, otherwise
-                            // 3306; "MySQL80" gives port 80.
+                            // A trailing number of four or five digits in the service name becomes
+                            // the port, otherwise 3306; "MySQL80" names the version and gives 3306.
                             var port = GetPortFromMySqlService(service.ServiceName) ?? 3306;
 
                             instances.Add(new DiscoveredDatabaseInstance
@@ -191,10 +191,8 @@ public class MySqlDiscoveryService : IDatabaseDiscoveryService
                 {
                     try
                     {
-                        // The "mysql" check already covers "mysqld", so any process whose name
-                        // contains "mysql" matches, clients included.
-                        if (process.ProcessName.ToLower().Contains("mysqld") || 
-                            process.ProcessName.ToLower().Contains("mysql"))
+                        // Only server processes ("mysqld") match, not clients such as "mysql".
+                        if (process.ProcessName.ToLower().Contains("mysqld"))
                         {
                             // For MySQL, default port is 3306
                             var port = 3306;
@@ -230,6 +228,10 @@ public class MySqlDiscoveryService : IDatabaseDiscoveryService
                     {
                         _logger.LogDebug(ex, "Error checking MySQL process");
                     }
+                    finally
+                    {
+                        process.Dispose();
+                    }
                 }
             });
         }
@@ -242,7 +244,7 @@ public class MySqlDiscoveryService : IDatabaseDiscoveryService
     private async Task ScanCommonPortsAsync(List<DiscoveredDatabaseInstance> instances)
     {
         // The scan uses "localhost" while the other methods use the machine name, so the duplicate
-        // check never matches them and the same server can appear twice.
+        // check accepts either.
         var host = "localhost";
         var ports = _config.TestPorts;
 
@@ -252,10 +254,11 @@ public class MySqlDiscoveryService : IDatabaseDiscoveryService
             {
                 // Check if we already found an instance on this port
                 var existingInstance = instances.FirstOrDefault(i => 
-                    i.Host.Equals(host, StringComparison.OrdinalIgnoreCase) && 
+                    (i.Host.Equals(host, StringComparison.OrdinalIgnoreCase) ||
+                     i.Host.Equals(Environment.MachineName, StringComparison.OrdinalIgnoreCase)) && 
                     i.Port == port);
 
-                // Skips ports already found by an earlier port-scan entry.
+                // Skips ports already found by a service, process or earlier port-scan entry.
                 if (existingInstance != null) continue;
 
                 using var client = new TcpClient();
@@ -314,11 +317,12 @@ public class MySqlDiscoveryService : IDatabaseDiscoveryService
         return serviceName;
     }
 
-    private static int? GetPortFromMySqlService(string serviceName)
+    internal static int? GetPortFromMySqlService(string serviceName)
     {
-        // Use a trailing number in the service name as the port
-        var match = Regex.Match(serviceName, @"(\d+)$");
-        // TryParse rejects digit runs too long for int, and the caller then falls back to 3306.
+        // Use a trailing number in the service name as the port; the installer's shorter
+        // trailing number ("MySQL80", "MySQL57") is the version
+        var match = Regex.Match(serviceName, @"(?<!\d)(\d{4,5})$");
+        // Other digit runs do not match, and the caller then falls back to 3306.
         if (match.Success && int.TryParse(match.Groups[1].Value, out int port))
         {
             return port;

@@ -230,6 +230,10 @@ public class PostgreSqlDiscoveryService : IDatabaseDiscoveryService
                     {
                         _logger.LogDebug(ex, "Error checking PostgreSQL process");
                     }
+                    finally
+                    {
+                        process.Dispose();
+                    }
                 }
             });
         }
@@ -240,8 +244,8 @@ public class PostgreSqlDiscoveryService : IDatabaseDiscoveryService
     }
 
     /// <summary>
-    /// Earlier entries use the machine name as host, but this scan checks for "localhost", so a
-    /// port another source found is probed again and may be added twice.
+    /// Earlier entries use the machine name as host while this scan uses "localhost", so the
+    /// duplicate check accepts either.
     /// </summary>
     private async Task ScanCommonPortsAsync(List<DiscoveredDatabaseInstance> instances)
     {
@@ -254,7 +258,8 @@ public class PostgreSqlDiscoveryService : IDatabaseDiscoveryService
             {
                 // Check if we already found this port
                 var existing = instances.FirstOrDefault(i => 
-                    i.Host.Equals(host, StringComparison.OrdinalIgnoreCase) && 
+                    (i.Host.Equals(host, StringComparison.OrdinalIgnoreCase) ||
+                     i.Host.Equals(Environment.MachineName, StringComparison.OrdinalIgnoreCase)) && 
                     i.Port == port);
 
                 if (existing != null)
@@ -322,11 +327,11 @@ public class PostgreSqlDiscoveryService : IDatabaseDiscoveryService
                             if (Directory.Exists(binPath) && File.Exists(Path.Combine(binPath, "postgres.exe")))
                             {
                                 var instanceName = $"PostgreSQL {versionPath}";
-                                // Service entries are usually named by their display name, so this
-                                // name match rarely finds them and the same server can appear
-                                // twice.
+                                // Service entries are usually named by their display name, so they
+                                // are also matched by the version read from the service name.
                                 var existing = instances.FirstOrDefault(i => 
-                                    i.InstanceName.Equals(instanceName, StringComparison.OrdinalIgnoreCase));
+                                    i.InstanceName.Equals(instanceName, StringComparison.OrdinalIgnoreCase) ||
+                                    i.Version.Equals(versionPath, StringComparison.OrdinalIgnoreCase));
 
                                 if (existing == null)
                                 {
@@ -385,10 +390,10 @@ public class PostgreSqlDiscoveryService : IDatabaseDiscoveryService
     }
 
     /// <summary>
-    /// Service name is searched before the display name; the first digit run found wins, so
-    /// "postgresql-x64-16" gives "64", not "16".
+    /// Service name is searched before the display name; the first digit run found wins, skipping
+    /// the architecture, so "postgresql-x64-16" gives "16".
     /// </summary>
-    private static string GetVersionFromServiceName(string serviceName, string displayName)
+    internal static string GetVersionFromServiceName(string serviceName, string displayName)
     {
         // Try to extract version from service name or display name
         var sources = new[] { serviceName, displayName };
@@ -397,7 +402,7 @@ public class PostgreSqlDiscoveryService : IDatabaseDiscoveryService
         {
             if (!string.IsNullOrEmpty(source))
             {
-                var match = Regex.Match(source, @"(\d+(?:\.\d+)*)", RegexOptions.IgnoreCase);
+                var match = Regex.Match(source, @"(?<![x\d])(\d+(?:\.\d+)*)", RegexOptions.IgnoreCase);
                 if (match.Success)
                 {
                     return match.Groups[1].Value;

@@ -4,6 +4,7 @@ using System.Net.Sockets;
 using System.Text.Json;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
+using FENLAVIA.Agent.Services.Discovery;
 using static FENLAVIA.Tests.Agent.AgentHostingTests;
 
 namespace FENLAVIA.Tests.Operations;
@@ -83,6 +84,18 @@ public class DiscoveryOperationTests : IClassFixture<AgentFactory>
         Assert.True(result.GetProperty("instancesByType").TryGetProperty("MySQL", out _));
         Assert.True(result.GetProperty("instancesByType").TryGetProperty("PostgreSQL", out _));
         Assert.Contains("SqlServer", result.GetProperty("supportedTypes").EnumerateArray().Select(t => t.GetString()));
+        foreach (var type in new[] { "MySQL", "PostgreSQL" })
+        {
+            var ports = result.GetProperty("instancesByType").GetProperty(type).EnumerateArray().Select(i => i.GetProperty("port").GetInt32()).ToList();
+            Assert.Equal(ports.Distinct().Count(), ports.Count);
+        }
+    }
+
+    [Fact]
+    public void ServiceNamesOfTheDefaultInstallersGiveNoPortOrArchitecture()
+    {
+        Assert.Null(MySqlDiscoveryService.GetPortFromMySqlService("MySQL80"));
+        Assert.Equal("16", PostgreSqlDiscoveryService.GetVersionFromServiceName("postgresql-x64-16", "postgresql-x64-16 - PostgreSQL Server 16"));
     }
 
     [Theory]
