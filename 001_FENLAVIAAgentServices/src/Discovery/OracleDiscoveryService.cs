@@ -356,8 +356,8 @@ public class OracleDiscoveryService : IDatabaseDiscoveryService
     }
 
     /// <summary>
-    /// Earlier entries use the machine name as host, while this scan uses "localhost", so a port
-    /// already found by another source is still probed and can be reported a second time.
+    /// Earlier entries use the machine name as host while this scan uses "localhost", so the
+    /// duplicate check accepts either.
     /// </summary>
     private async Task ScanCommonPortsAsync(List<DiscoveredDatabaseInstance> instances)
     {
@@ -370,7 +370,8 @@ public class OracleDiscoveryService : IDatabaseDiscoveryService
             {
                 // Check if we already found this port
                 var existing = instances.FirstOrDefault(i => 
-                    i.Host.Equals(host, StringComparison.OrdinalIgnoreCase) && 
+                    (i.Host.Equals(host, StringComparison.OrdinalIgnoreCase) ||
+                     i.Host.Equals(Environment.MachineName, StringComparison.OrdinalIgnoreCase)) && 
                     i.Port == port);
 
                 if (existing != null)
