@@ -376,7 +376,7 @@ namespace FENLAVIA.Data
                 .OnDelete(DeleteBehavior.Cascade);
 
             // ServerInstance configuration
-            // Each instance includes its agent reference (relative parent)
+            // Unique per server name, agent and port
             modelBuilder.Entity<ServerInstance>()
                 .HasIndex(s => new { s.ServerName, s.AgentId, s.Port })
                 .IsUnique()
@@ -620,7 +620,7 @@ namespace FENLAVIA.Data
                 .HasIndex(p => new { p.BackupEnvironmentId, p.SystemName, p.FolderPath })
                 .IsUnique();
 
-            // Update BackupFile and ImportedDatabase with BackupEnvironment relationship
+            // BackupFile-BackupEnvironment relationship
             modelBuilder.Entity<BackupFile>()
                 .HasOne(b => b.BackupEnvironment)
                 .WithMany()

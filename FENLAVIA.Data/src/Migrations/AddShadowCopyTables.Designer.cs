@@ -9,7 +9,6 @@ namespace FENLAVIA.Data.Migrations
 {
     [DbContext(typeof(AgentDbContext))]
     [Migration("20260522103218_AddShadowCopyTables")]
-    /// <inheritdoc />
     public partial class AddShadowCopyTables : Migration
     {
     }

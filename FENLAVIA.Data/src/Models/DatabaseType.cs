@@ -1,5 +1,3 @@
-using FENLAVIA.Data.Models;
-
 namespace FENLAVIA.Data.Models;
 
 /// <summary>
