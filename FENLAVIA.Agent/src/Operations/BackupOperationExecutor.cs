@@ -150,8 +150,7 @@ public class BackupOperationExecutor : IBackupOperationExecutor
             // Verify backup file exists and get its size
             if (File.Exists(backupFilePath))
             {
-                var backupFileInfo = new FileInfo(backupFilePath);
-                backupSizeBytes = backupFileInfo.Length;
+                backupSizeBytes = new FileInfo(backupFilePath).Length;
             }
 
             await _progressReporter.UpdateOperationProgressAsync(operationId, new OperationProgress

@@ -224,11 +224,11 @@ public class LiveImportOperationExecutor : ILiveImportOperationExecutor
             using var doc = JsonDocument.Parse(json);
             var root = doc.RootElement;
 
-            var sourceUrl = root.TryGetProperty("sourceAgentUrl", out var a) ? a.GetString() ?? "" : "";
-            var apiKey = root.TryGetProperty("sourceAgentApiKey", out var b) ? b.GetString() ?? "" : "";
-            var thumbprint = root.TryGetProperty("sourceAgentThumbprint", out var c) ? c.GetString() ?? "" : "";
-            var sourceFilePath = root.TryGetProperty("sourceFilePath", out var d) ? d.GetString() ?? "" : "";
-            var destinationPath = root.TryGetProperty("destinationFilePath", out var e) ? e.GetString() ?? "" : "";
+            var sourceUrl = root.TryGetProperty("sourceAgentUrl", out var urlProp) ? urlProp.GetString() ?? "" : "";
+            var apiKey = root.TryGetProperty("sourceAgentApiKey", out var apiKeyProp) ? apiKeyProp.GetString() ?? "" : "";
+            var thumbprint = root.TryGetProperty("sourceAgentThumbprint", out var thumbprintProp) ? thumbprintProp.GetString() ?? "" : "";
+            var sourceFilePath = root.TryGetProperty("sourceFilePath", out var sourcePathProp) ? sourcePathProp.GetString() ?? "" : "";
+            var destinationPath = root.TryGetProperty("destinationFilePath", out var destinationProp) ? destinationProp.GetString() ?? "" : "";
             // A missing or non-numeric value becomes 0, meaning size unknown.
             var expectedSizeBytes = root.TryGetProperty("expectedSizeBytes", out var sz) && sz.ValueKind == JsonValueKind.Number ? sz.GetInt64() : 0L;
 

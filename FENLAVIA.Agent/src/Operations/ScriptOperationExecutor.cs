@@ -133,12 +133,12 @@ public class ScriptOperationExecutor : IScriptOperationExecutor
             using var doc = JsonDocument.Parse(paramJson);
             var root = doc.RootElement;
 
-            var databaseName = root.TryGetProperty("databaseName", out var e1) ? e1.GetString() : null;
-            var serverName = root.TryGetProperty("serverName", out var e2) ? e2.GetString() : null;
-            var userName = root.TryGetProperty("userName", out var e3) ? e3.GetString() : null;
-            var password = root.TryGetProperty("password", out var e4) ? e4.GetString() : null;
+            var databaseName = root.TryGetProperty("databaseName", out var dbElement) ? dbElement.GetString() : null;
+            var serverName = root.TryGetProperty("serverName", out var srvElement) ? srvElement.GetString() : null;
+            var userName = root.TryGetProperty("userName", out var userElement) ? userElement.GetString() : null;
+            var password = root.TryGetProperty("password", out var passElement) ? passElement.GetString() : null;
             // Defaults to replace when the key is missing or null.
-            var dataMaskingMode = root.TryGetProperty("dataMaskingMode", out var e5) ? e5.GetString() ?? "replace" : "replace";
+            var dataMaskingMode = root.TryGetProperty("dataMaskingMode", out var modeElement) ? modeElement.GetString() ?? "replace" : "replace";
 
             if (string.IsNullOrWhiteSpace(databaseName)) throw new ArgumentException("databaseName parameter is required");
             if (string.IsNullOrWhiteSpace(serverName)) throw new ArgumentException("serverName parameter is required");

@@ -217,11 +217,10 @@ namespace FENLAVIA.Agent.Services.Operations
                 }
 
                 // Ensure VHDX parent directory exists (required for disk creation)
-                var vhdxDir = Path.GetDirectoryName(vhdxPath);
-                if (!string.IsNullOrEmpty(vhdxDir) && !Directory.Exists(vhdxDir))
+                if (!string.IsNullOrEmpty(receivedDirectory) && !Directory.Exists(receivedDirectory))
                 {
-                    _logger.LogInformation("Creating VHDX parent directory: {VhdxDir}", vhdxDir);
-                    Directory.CreateDirectory(vhdxDir);
+                    _logger.LogInformation("Creating VHDX parent directory: {VhdxDir}", receivedDirectory);
+                    Directory.CreateDirectory(receivedDirectory);
                 }
 
                 // Create mount folder
@@ -453,10 +452,9 @@ ORDER BY TABLE_SCHEMA, TABLE_NAME, COLUMN_NAME",
                         return new { success = false, error = $"VHDX file not found at expected location: {vhdxPath}" };
                     }
                     
-                    var actualFileName = Path.GetFileName(vhdxPath);
                     _logger.LogInformation(
                         "Database restore to VHDX completed successfully. Verified: File created with exact server-provided filename: {FileName}",
-                        actualFileName);
+                        receivedFileName);
                     
                     // Clean up mount folder on success
                     CleanupMountFolder(mountFolder);
@@ -883,8 +881,8 @@ ORDER BY TABLE_SCHEMA, TABLE_NAME, COLUMN_NAME",
                         }
 
                         // Step 2: Force-drop the database
-                        var forceDetachResult = databaseManagement.ForceDropDatabase(databaseName);
-                        if (forceDetachResult)
+                        var forceDropResult = databaseManagement.ForceDropDatabase(databaseName);
+                        if (forceDropResult)
                         {
                             warnings.AppendLine($"Database '{databaseName}' force-dropped from SQL Server successfully.");
                             databaseWasDetached = true;
