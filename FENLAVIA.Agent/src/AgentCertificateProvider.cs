@@ -3,7 +3,7 @@ using System.Security.Cryptography.X509Certificates;
 namespace FENLAVIA.Agent.Services
 {
     /// <summary>
-    /// Implementation of certificate provider for HTTP.sys certificate binding
+    /// The agent's HTTPS certificate, which Kestrel serves, and its thumbprint
     /// </summary>
     public class AgentCertificateProvider : IAgentCertificateProvider
     {
@@ -21,7 +21,7 @@ namespace FENLAVIA.Agent.Services
         public X509Certificate2 Certificate { get; }
 
         /// <summary>
-        /// Certificate thumbprint for HTTP.sys binding
+        /// SHA-256 thumbprint of the certificate, sent to the server at enrollment
         /// </summary>
         public string Thumbprint { get; }
     }

@@ -18,7 +18,7 @@ public interface ISqlBackupRestoreHeaderService
     /// <param name="username">SQL Server username (optional - uses SSPI if not provided)</param>
     /// <param name="password">SQL Server password (optional - uses SSPI if not provided)</param>
     /// <returns>BackupHeaderInfo containing required space, database details, and file information</returns>
-    Task<BackupHeaderInfo> GetBackupHeaderInfoAsync(string backupFilePath, string serverName, string? username = null, string? password = null);
+    Task<BackupHeaderInfo?> GetBackupHeaderInfoAsync(string backupFilePath, string serverName, string? username = null, string? password = null);
 
     /// <summary>
     /// Retrieves backup header information using an existing SQL Server connection.
@@ -31,7 +31,7 @@ public interface ISqlBackupRestoreHeaderService
     /// The connection must remain open for the duration of the call.
     /// This method is more efficient than passing server/credentials when you already have an open connection.
     /// </remarks>
-    Task<BackupHeaderInfo> GetBackupHeaderInfoAsync(string backupFilePath, SqlConnection connection);
+    Task<BackupHeaderInfo?> GetBackupHeaderInfoAsync(string backupFilePath, SqlConnection connection);
 
     /// <summary>
     /// Opens a SQL Server connection to the specified server (TCP/IP only)

@@ -1,4 +1,3 @@
-using FENLAVIA.Agent.Services;
 using FENLAVIA.Data.Models;
 using Microsoft.Extensions.Logging;
 

@@ -1,6 +1,5 @@
 using System.IO;
 using System.Text;
-using FENLAVIA.Agent.Services;
 
 namespace FENLAVIA.Agent.Services {
 /// <summary>

@@ -49,8 +49,7 @@ namespace FENLAVIA.Agent.Services {
                 using var connection = await OpenConnectionAsync(serverName, username, password);
                 // A missing or empty backup path is not checked here; the overload that takes a
                 // connection handles it and returns null.
-                var result = await GetBackupHeaderInfoAsync(backupFilePath, connection);
-                return result;
+                return await GetBackupHeaderInfoAsync(backupFilePath, connection);
             }
             catch (SqlException ex) {
                 _logger.LogError(ex, "SQL error executing RESTORE HEADERONLY for {BackupFile}: {Message}", backupFilePath, ex.Message);
@@ -171,8 +170,7 @@ namespace FENLAVIA.Agent.Services {
             }
             try {
                 using var connection = await OpenConnectionAsync(serverName, username, password);
-                var result = await GetRequiredSpaceBytesAsync(backupFilePath, connection);
-                return result;
+                return await GetRequiredSpaceBytesAsync(backupFilePath, connection);
             }
             catch (SqlException ex) {
                 _logger.LogError(ex, "SQL error executing RESTORE FILELISTONLY for {BackupFile}: {Message}", backupFilePath, ex.Message);

@@ -15,8 +15,7 @@ namespace FENLAVIA.Agent.Services {
             // GetOrdinal throws IndexOutOfRangeException for an unknown name, which is turned into
             // false. Any other exception still propagates.
             try {
-                var ordinal = reader.GetOrdinal(columnName);
-                return ordinal >= 0;
+                return reader.GetOrdinal(columnName) >= 0;
             }
             catch (IndexOutOfRangeException) {
                 return false;

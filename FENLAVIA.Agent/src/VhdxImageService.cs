@@ -52,8 +52,7 @@ namespace FENLAVIA.Agent.Services
                 }
 
                 // Basic validation - check VHDX signature
-                var result = await VerifyVhdxSignatureAsync(imagePath, cancellationToken);
-                return result;
+                return await VerifyVhdxSignatureAsync(imagePath, cancellationToken);
             }
             catch (Exception ex)
             {
@@ -106,10 +105,10 @@ namespace FENLAVIA.Agent.Services
                 metadata["Modified"] = fileInfo.LastWriteTimeUtc.ToString("O");
 
                 // Try to read VHDX-specific metadata if available
-                var vhdxMetadata = await ReadVhdxVirtualSizeAsync(imagePath, cancellationToken);
-                if (vhdxMetadata.HasValue)
+                var virtualSize = await ReadVhdxVirtualSizeAsync(imagePath, cancellationToken);
+                if (virtualSize.HasValue)
                 {
-                    metadata["VirtualSize"] = vhdxMetadata.Value.ToString();
+                    metadata["VirtualSize"] = virtualSize.Value.ToString();
                 }
             }
             catch (Exception ex)
@@ -140,7 +139,7 @@ namespace FENLAVIA.Agent.Services
                 }
 
                 _logger.LogInformation("VHDX integrity check passed: {ImagePath}", imagePath);
-                return await Task.FromResult(true);
+                return true;
             }
             catch (Exception ex)
             {
@@ -253,8 +252,7 @@ namespace FENLAVIA.Agent.Services
                     
                     // The result is signed, so a stored value with its top bit set comes back
                     // negative.
-                    var virtualSize = BitConverter.ToInt64(sizeBytes, 0);
-                    return virtualSize;
+                    return BitConverter.ToInt64(sizeBytes, 0);
                 }
                 
                 // A VHDX keeps the virtual size as the little-endian VirtualDiskSize item of its

@@ -186,8 +186,7 @@ public class AgentCloneController : ControllerBase
             result.NewVhdxPath = newVhdxPath;
 
             // 5. Mount the new VHDX
-            var targetMountFolder = request.Clone.MountedFolder
-                ?? $@"C:\PelleVik\CloneMountpoints\{request.Clone.CloneName}";
+            var targetMountFolder = GetTargetMountFolder(request.Clone);
 
             _logger.LogInformation(
                 "Mounting new clone VHDX to folder: {MountFolder}",
