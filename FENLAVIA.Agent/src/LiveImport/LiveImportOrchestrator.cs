@@ -350,20 +350,15 @@ public sealed class LiveImportOrchestrator : ILiveImportOrchestrator
         SinkConnectionInfo sinkInfo, DateTime startedUtc, string status, int retriesConsumed, long bytes,
         string transportName)
     {
-        var deviceTargetUri = new Uri(
-            sinkInfo.DeviceTarget.Replace("//", "s3:////", StringComparison.Ordinal)
-                                 .Replace("s3:s3://", "s3://"),
-            UriKind.RelativeOrAbsolute);
-        _ = deviceTargetUri;
         var host = sinkInfo.DeviceTarget;
-        var shareLast = ExtractResourceName(sinkInfo.DeviceTarget);
+        var resourceName = ExtractResourceName(sinkInfo.DeviceTarget);
         return new LiveImportAuditEntry(
             request.ImportId, startedUtc, DateTime.UtcNow,
             status,
             request.Server, request.Port, request.DatabaseName,
             probe.Version, probe.ProductMajorVersion, probe.Edition, probe.HostPlatform,
             transportName,
-            host, shareLast, null,
+            host, resourceName, null,
             request.ManualBackupMode ? "operator" : "agent",
             request.MaxRetries, retriesConsumed, bytes,
             ImportedByUser: "");

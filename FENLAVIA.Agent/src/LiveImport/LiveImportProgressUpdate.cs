@@ -2,9 +2,8 @@ namespace FENLAVIA.Agent.Services.LiveImport;
 
 /// <summary>
 /// One unit of forward motion the live importer reports back through
-/// the supervisor's progress callback. Wider than the shipping
-/// <see cref="Jobs.JobProgress"/> shape because it carries the
-/// bandwidth + ETA numbers.
+/// the supervisor's progress callback, with the bandwidth + ETA numbers;
+/// the operation executor maps it onto <see cref="Models.OperationProgress"/>.
 /// </summary>
 public sealed record LiveImportProgressUpdate(
     string? Status,

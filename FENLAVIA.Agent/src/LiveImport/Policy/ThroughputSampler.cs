@@ -36,7 +36,7 @@ public sealed class ThroughputSampler
         // one.
         _samples.Enqueue((utcNow, totalBytes));
 
-        double windowBps = 0;
+        double windowMbps = 0;
         // A single sample gives no interval, so the rate stays 0 and no ETA is produced.
         if (_samples.Count > 1)
         {
@@ -47,18 +47,18 @@ public sealed class ThroughputSampler
                 // If totalBytes falls below the oldest sample, the rate goes negative and the ETA
                 // is skipped.
                 long dBytes = totalBytes - first.bytes;
-                windowBps = dBytes / dt / 1_048_576.0;
+                windowMbps = dBytes / dt / 1_048_576.0;
             }
         }
 
         TimeSpan? eta = null;
-        if (estimatedTotal is { } total && total > 0 && windowBps > 0)
+        if (estimatedTotal is { } total && total > 0 && windowMbps > 0)
         {
             long remaining = total - totalBytes;
             if (remaining > 0)
             {
                 // Converts MB/s back to bytes/s, e.g. 100 MiB left at 2 MB/s gives 50 seconds.
-                double secondsLeft = remaining / (windowBps * 1024 * 1024);
+                double secondsLeft = remaining / (windowMbps * 1024 * 1024);
                 if (double.IsFinite(secondsLeft))
                 {
                     eta = TimeSpan.FromSeconds(secondsLeft);
@@ -66,6 +66,6 @@ public sealed class ThroughputSampler
             }
         }
 
-        return new ThroughputSnapshot(utcNow, totalBytes, estimatedTotal, windowBps, eta);
+        return new ThroughputSnapshot(utcNow, totalBytes, estimatedTotal, windowMbps, eta);
     }
 }

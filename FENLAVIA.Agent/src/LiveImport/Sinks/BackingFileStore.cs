@@ -381,35 +381,34 @@ internal sealed class BackingFileStore : INTFileStore
         lock (_sync) { length = _backing.Length; }
         // The search pattern in fileName is ignored. Every listing returns only the backing file,
         // as an entry of the class the client asked for.
-        var fileOnly = BackingFileName;
         QueryDirectoryFileInformation? entry = informationClass switch
         {
             FileInformationClass.FileDirectoryInformation => new FileDirectoryInformation
             {
                 CreationTime = _createdUtc, LastAccessTime = DateTime.UtcNow, LastWriteTime = DateTime.UtcNow, ChangeTime = DateTime.UtcNow,
-                EndOfFile = length, AllocationSize = length, FileAttributes = FileAttributes.Normal, FileName = fileOnly
+                EndOfFile = length, AllocationSize = length, FileAttributes = FileAttributes.Normal, FileName = BackingFileName
             },
             FileInformationClass.FileFullDirectoryInformation => new FileFullDirectoryInformation
             {
                 CreationTime = _createdUtc, LastAccessTime = DateTime.UtcNow, LastWriteTime = DateTime.UtcNow, ChangeTime = DateTime.UtcNow,
-                EndOfFile = length, AllocationSize = length, FileAttributes = FileAttributes.Normal, FileName = fileOnly
+                EndOfFile = length, AllocationSize = length, FileAttributes = FileAttributes.Normal, FileName = BackingFileName
             },
             FileInformationClass.FileIdFullDirectoryInformation => new FileIdFullDirectoryInformation
             {
                 CreationTime = _createdUtc, LastAccessTime = DateTime.UtcNow, LastWriteTime = DateTime.UtcNow, ChangeTime = DateTime.UtcNow,
-                EndOfFile = length, AllocationSize = length, FileAttributes = FileAttributes.Normal, FileId = 1, FileName = fileOnly
+                EndOfFile = length, AllocationSize = length, FileAttributes = FileAttributes.Normal, FileId = 1, FileName = BackingFileName
             },
             FileInformationClass.FileBothDirectoryInformation => new FileBothDirectoryInformation
             {
                 CreationTime = _createdUtc, LastAccessTime = DateTime.UtcNow, LastWriteTime = DateTime.UtcNow, ChangeTime = DateTime.UtcNow,
-                EndOfFile = length, AllocationSize = length, FileAttributes = FileAttributes.Normal, ShortName = string.Empty, FileName = fileOnly
+                EndOfFile = length, AllocationSize = length, FileAttributes = FileAttributes.Normal, ShortName = string.Empty, FileName = BackingFileName
             },
             FileInformationClass.FileIdBothDirectoryInformation => new FileIdBothDirectoryInformation
             {
                 CreationTime = _createdUtc, LastAccessTime = DateTime.UtcNow, LastWriteTime = DateTime.UtcNow, ChangeTime = DateTime.UtcNow,
-                EndOfFile = length, AllocationSize = length, FileAttributes = FileAttributes.Normal, ShortName = string.Empty, FileId = 1, FileName = fileOnly
+                EndOfFile = length, AllocationSize = length, FileAttributes = FileAttributes.Normal, ShortName = string.Empty, FileId = 1, FileName = BackingFileName
             },
-            FileInformationClass.FileNamesInformation => new FileNamesInformation { FileName = fileOnly },
+            FileInformationClass.FileNamesInformation => new FileNamesInformation { FileName = BackingFileName },
             _ => null
         };
         // Classes not listed return STATUS_INVALID_INFO_CLASS with the empty list.

@@ -1,10 +1,8 @@
 namespace FENLAVIA.Agent.Services.LiveImport.Sinks;
 
 /// <summary>
-/// Backup-stream listener. Opens a TLS listener on an ephemeral port, accepts
-/// exactly one connection from an authorized source, and hands the decrypted
-/// stream to the chained writer (which here terminates at the VHDX writer).
-/// The agent initiates all connections; the source never connects back.
+/// Backup-stream receiver. Takes the backup that the source SQL Server writes
+/// (over S3, SMB or to disk) into the backing file.
 ///
 /// Implementations must be disposable and must not leave a listening port
 /// behind after Dispose or after a cancel.
@@ -27,8 +25,8 @@ public interface IBackupSink : IAsyncDisposable
     Task<SinkCompletionResult> WaitForCompletionAsync(CancellationToken cancellationToken);
 
     /// <summary>
-    /// Running total of bytes received so far. Used by the orchestrator to
-    /// back the <c>BackupBytesReceived</c> progress phase.
+    /// Running total of bytes received so far. Used by the orchestrator for
+    /// the bytes-transferred total.
     /// </summary>
     long BytesReceived { get; }
 
@@ -40,7 +38,7 @@ public interface IBackupSink : IAsyncDisposable
 
     /// <summary>
     /// Cancel path. Aborts the listener, drops any in-flight connection, and
-    /// removes the partial VHDX. Safe to call when <see cref="OpenAsync"/> has
+    /// removes the partial backup file. Safe to call when <see cref="OpenAsync"/> has
     /// not succeeded or has already been closed.
     /// </summary>
     Task AbortAsync(CancellationToken cancellationToken);

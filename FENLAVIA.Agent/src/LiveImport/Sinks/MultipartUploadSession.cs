@@ -4,7 +4,7 @@ using System.Security.Cryptography;
 namespace FENLAVIA.Agent.Services.LiveImport.Sinks;
 
 /// <summary>
-/// In-memory state for a single in-flight multipart upload on an MPT sink.
+/// In-memory state for a single in-flight multipart upload on the S3 sink.
 /// Receives parts in any order, writes each to a per-upload temp file, and
 /// emits the concatenated payload on Complete. One instance per uploadId.
 /// </summary>

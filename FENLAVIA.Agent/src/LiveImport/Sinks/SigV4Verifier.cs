@@ -37,7 +37,7 @@ namespace FENLAVIA.Agent.Services.LiveImport.Sinks;
 ///
 ///   5. Compare with the signature in the <c>Authorization</c> header.
 ///
-/// Limitations of this v1 verifier:
+/// Limitations of this verifier:
 ///
 ///   - Does NOT support streaming payload signatures
 ///     (x-amz-content-sha256: STREAMING-AWS4-HMAC-SHA256-PAYLOAD).

@@ -157,7 +157,7 @@ public sealed class AgentCertificateAuthority : IAgentCertificateAuthority, IDis
         var pem = ToPem(ca);
         var fp = ca.GetCertHashString(HashAlgorithmName.SHA256);
 
-        // 1. agent's own copy (always writable — agent's storage dir).
+        // The agent's own copy (always writable — agent's storage dir).
         var ownCrtPath = Path.Combine(caStoragePath, "pellevik-agent-ca.crt");
         try
         {
