@@ -72,7 +72,7 @@ public class MySqlDiscoveryService : IDatabaseDiscoveryService
             // Note: MySQL doesn't have a simple discovery protocol like TDS for SQL Server
             // We'll do basic TCP connection test and get version if possible
 
-            var instance = new DiscoveredDatabaseInstance
+            return new DiscoveredDatabaseInstance
             {
                 InstanceName = instanceName ?? $"MySQL-{port}",
                 Host = host,
@@ -85,8 +85,6 @@ public class MySqlDiscoveryService : IDatabaseDiscoveryService
                     ["DetectionMethod"] = "Port Scan"
                 }
             };
-
-            return instance;
         }
         catch (Exception ex)
         {
@@ -246,9 +244,7 @@ public class MySqlDiscoveryService : IDatabaseDiscoveryService
         // The scan uses "localhost" while the other methods use the machine name, so the duplicate
         // check accepts either.
         var host = "localhost";
-        var ports = _config.TestPorts;
-
-        foreach (var port in ports)
+        foreach (var port in _config.TestPorts)
         {
             try
             {

@@ -9,14 +9,11 @@ using FENLAVIA.Data.Models;
 namespace FENLAVIA.Agent.Services.Discovery;
 
 /// <summary>
-/// Oracle database discovery service
+/// Oracle database discovery service. Runs the discovery sources in a fixed order over one shared
+/// list, so later sources skip what earlier ones already reported.
 /// </summary>
 public class OracleDiscoveryService : IDatabaseDiscoveryService
 {
-    /// <summary>
-    /// Runs the discovery sources in a fixed order over one shared list, so later sources skip what
-    /// earlier ones already reported.
-    /// </summary>
     private readonly ILogger<OracleDiscoveryService> _logger;
     private readonly OracleDiscoveryConfig _config;
 
@@ -83,7 +80,7 @@ public class OracleDiscoveryService : IDatabaseDiscoveryService
             // refused or failed connect returns null.
             await client.ConnectAsync(host, port);
 
-            var instance = new DiscoveredDatabaseInstance
+            return new DiscoveredDatabaseInstance
             {
                 InstanceName = instanceName ?? $"Oracle-{port}",
                 Host = host,
@@ -96,8 +93,6 @@ public class OracleDiscoveryService : IDatabaseDiscoveryService
                     ["DetectionMethod"] = "Port Scan"
                 }
             };
-
-            return instance;
         }
         catch (Exception ex)
         {
@@ -362,9 +357,7 @@ public class OracleDiscoveryService : IDatabaseDiscoveryService
     private async Task ScanCommonPortsAsync(List<DiscoveredDatabaseInstance> instances)
     {
         var host = "localhost";
-        var commonPorts = _config.TestPorts;
-
-        foreach (var port in commonPorts)
+        foreach (var port in _config.TestPorts)
         {
             try
             {
@@ -379,8 +372,8 @@ public class OracleDiscoveryService : IDatabaseDiscoveryService
 
                 using var client = new TcpClient();
                 var connectTask = client.ConnectAsync(host, port);
-                // TimeoutSeconds bounds each port separately; with 3 ports at 2 seconds, a run
-                // with no open ports takes up to 6 seconds.
+                // TimeoutSeconds bounds each port separately; with the default 4 ports at 2 seconds, a
+                // run with no open ports takes up to 8 seconds.
                 var timeoutTask = Task.Delay(TimeSpan.FromSeconds(_config.TimeoutSeconds));
                 
                 var completedTask = await Task.WhenAny(connectTask, timeoutTask);
@@ -460,13 +453,13 @@ public class OracleDiscoveryService : IDatabaseDiscoveryService
             
             foreach (var subDir in subDirectories)
             {
-                var oracleExePath = Path.Combine(subDir, "bin");
-                if (!Directory.Exists(oracleExePath))
+                var oracleBinPath = Path.Combine(subDir, "bin");
+                if (!Directory.Exists(oracleBinPath))
                     continue;
 
                 // Look for Oracle executables
-                if (File.Exists(Path.Combine(oracleExePath, "sqlplus.exe")) || 
-                    File.Exists(Path.Combine(oracleExePath, "oracle.exe")))
+                if (File.Exists(Path.Combine(oracleBinPath, "sqlplus.exe")) || 
+                    File.Exists(Path.Combine(oracleBinPath, "oracle.exe")))
                 {
                     var version = ExtractVersionFromPath(subDir) ?? "Unknown";
                     var instanceName = $"Oracle {version}";
@@ -489,7 +482,7 @@ public class OracleDiscoveryService : IDatabaseDiscoveryService
                             Properties = new Dictionary<string, object>
                             {
                                 ["InstallationPath"] = subDir,
-                                ["BinPath"] = oracleExePath,
+                                ["BinPath"] = oracleBinPath,
                                 ["DetectionMethod"] = "Installation Directory"
                             }
                         });

@@ -9,14 +9,11 @@ using FENLAVIA.Data.Models;
 namespace FENLAVIA.Agent.Services.Discovery;
 
 /// <summary>
-/// PostgreSQL database discovery service
+/// PostgreSQL database discovery service. Same steps as the Oracle discovery apart from the
+/// registry, all writing into one shared list in a fixed order.
 /// </summary>
 public class PostgreSqlDiscoveryService : IDatabaseDiscoveryService
 {
-    /// <summary>
-    /// Same steps as the Oracle discovery apart from the registry, all writing into one shared list
-    /// in a fixed order.
-    /// </summary>
     private readonly ILogger<PostgreSqlDiscoveryService> _logger;
     private readonly PostgreSqlDiscoveryConfig _config;
 
@@ -75,7 +72,7 @@ public class PostgreSqlDiscoveryService : IDatabaseDiscoveryService
             using var client = new TcpClient();
             await client.ConnectAsync(host, port);
 
-            var instance = new DiscoveredDatabaseInstance
+            return new DiscoveredDatabaseInstance
             {
                 InstanceName = instanceName ?? $"PostgreSQL-{port}",
                 Host = host,
@@ -88,8 +85,6 @@ public class PostgreSqlDiscoveryService : IDatabaseDiscoveryService
                     ["DetectionMethod"] = "Port Scan"
                 }
             };
-
-            return instance;
         }
         catch (Exception ex)
         {
@@ -250,9 +245,7 @@ public class PostgreSqlDiscoveryService : IDatabaseDiscoveryService
     private async Task ScanCommonPortsAsync(List<DiscoveredDatabaseInstance> instances)
     {
         var host = "localhost";
-        var commonPorts = _config.TestPorts;
-
-        foreach (var port in commonPorts)
+        foreach (var port in _config.TestPorts)
         {
             try
             {
@@ -321,17 +314,17 @@ public class PostgreSqlDiscoveryService : IDatabaseDiscoveryService
                         {
                             // The folder name is taken as the version as it stands, for
                             // "C:\Program Files\PostgreSQL\16" that is "16".
-                            var versionPath = Path.GetFileName(subDir);
+                            var version = Path.GetFileName(subDir);
                             var binPath = Path.Combine(subDir, "bin");
                             
                             if (Directory.Exists(binPath) && File.Exists(Path.Combine(binPath, "postgres.exe")))
                             {
-                                var instanceName = $"PostgreSQL {versionPath}";
+                                var instanceName = $"PostgreSQL {version}";
                                 // Service entries are usually named by their display name, so they
                                 // are also matched by the version read from the service name.
                                 var existing = instances.FirstOrDefault(i => 
                                     i.InstanceName.Equals(instanceName, StringComparison.OrdinalIgnoreCase) ||
-                                    i.Version.Equals(versionPath, StringComparison.OrdinalIgnoreCase));
+                                    i.Version.Equals(version, StringComparison.OrdinalIgnoreCase));
 
                                 if (existing == null)
                                 {
@@ -340,7 +333,7 @@ public class PostgreSqlDiscoveryService : IDatabaseDiscoveryService
                                         InstanceName = instanceName,
                                         Host = Environment.MachineName,
                                         Port = 5432,
-                                        Version = versionPath,
+                                        Version = version,
                                         DatabaseType = DatabaseType.PostgreSQL,
                                         Status = "Installed",
                                         Properties = new Dictionary<string, object>
