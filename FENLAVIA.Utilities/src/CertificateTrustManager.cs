@@ -127,9 +127,9 @@ public class CertificateTrustManager
             if (Directory.Exists(nssDbPath))
             {
                 // Export certificate in DER format, then use certutil to import it into the NSS database.
-                var pemData = certificate.Export(X509ContentType.Cert);
+                var derData = certificate.Export(X509ContentType.Cert);
                 var tempCertPath = Path.Combine(Path.GetTempPath(), $"{certificateName}-{Guid.NewGuid()}.crt");
-                File.WriteAllBytes(tempCertPath, pemData);
+                File.WriteAllBytes(tempCertPath, derData);
                 // The file name carries a fresh GUID so concurrent calls never share or overwrite
                 // a temp file; the finally block below deletes it whether certutil succeeds or
                 // not.

@@ -303,7 +303,7 @@ public class DatabaseManagement
             var server = new Server(this.ServerConn);
 
             // Summed from the Size column of RESTORE FILELISTONLY. No database is created.
-            long totalNonBuiltInSize = 0L;
+            long totalSizeBytes = 0L;
             var restore = new Restore
             {
                 Database = $"GatDbRestoreSize{DateTime.Now.ToFileTime()}",
@@ -323,12 +323,12 @@ public class DatabaseManagement
                 // failures.
                 if (sizeValue != null && sizeValue != DBNull.Value)
                 {
-                    totalNonBuiltInSize += Convert.ToInt64(sizeValue);
+                    totalSizeBytes += Convert.ToInt64(sizeValue);
                 }
             }
 
             // Also 0 when the file list has no rows, so 0 does not by itself mean failure.
-            return totalNonBuiltInSize;
+            return totalSizeBytes;
         }
         catch (Exception ex)
         {
@@ -731,12 +731,12 @@ public class DatabaseManagement
             var server = new Server(this.ServerConn);
             var restore = new Restore();
             restore.Devices.AddDevice(backupFilePath, DeviceType.File);
-            var fileList = restore.ReadBackupHeader(server);
+            var backupHeader = restore.ReadBackupHeader(server);
 
             // Only the first backup set in the file is read. Any later sets are ignored.
-            if (fileList.Rows.Count > 0)
+            if (backupHeader.Rows.Count > 0)
             {
-                var firstRow = fileList.Rows[0];
+                var firstRow = backupHeader.Rows[0];
                 string databaseName = firstRow["DatabaseName"]?.ToString() ?? "Unknown";
                 string versionStr = "Unknown";
 
@@ -799,8 +799,8 @@ public class DatabaseManagement
     /// <summary>
     /// Converts SQL Server database version number to version year
     /// </summary>
-    /// <param name="versionNumber">Version string from SQL Server ("851.0.0.0")</param>
-    /// <returns>Version year (e.g., "2005", "2008", "2008R2", "2012", "2014", "2016", "2017", "2019", "2022")</returns>
+    /// <param name="versionNumber">DatabaseVersion value from the backup header (e.g. "957")</param>
+    /// <returns>Release year, with service pack where known (e.g. "2008 R2", "2016 SP2", "2022"); unknown numbers come back unchanged</returns>
     private static string ConvertVersionNumberToYear(string versionNumber) =>
         SqlServerVersionHelper.ConvertVersionNumberToYear(versionNumber);
 
@@ -835,7 +835,7 @@ public class DatabaseManagement
             }
 
             // Prepare file paths collection for attachment
-            var attachOptions = new System.Collections.Specialized.StringCollection();
+            var attachFiles = new System.Collections.Specialized.StringCollection();
             
             // Only the given data file and, when given, the given log file are attached; other
             // files in the same folder may belong to other databases.
@@ -843,13 +843,13 @@ public class DatabaseManagement
             {
                 if (!string.IsNullOrEmpty(file))
                 {
-                    attachOptions.Add(file);
+                    attachFiles.Add(file);
                     logger.LogDebug("Including file for attachment: {FilePath}", file);
                 }
             }
 
             // Perform the database attachment
-            server.AttachDatabase(databaseName, attachOptions);
+            server.AttachDatabase(databaseName, attachFiles);
 
             logger.LogInformation("Database '{DatabaseName}' attached successfully", databaseName);
             return true;

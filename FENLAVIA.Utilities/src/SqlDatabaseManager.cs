@@ -273,8 +273,7 @@ public class SqlDatabaseManager : ISqlDatabaseManager
 
                     // A database that is not listed gives a null scalar, so both "not found" and a
                     // query error return null.
-                    var result = command.ExecuteScalar();
-                    return result?.ToString();
+                    return command.ExecuteScalar()?.ToString();
                 }
                 catch (Exception ex)
                 {

@@ -20,7 +20,7 @@ public class VhdxManager : IVhdxManager
     public VhdxManager(ILogger<VhdxManager> logger, IConfiguration? configuration = null)
     {
         _logger = logger;
-        // Create a logger for VirtualDiskUtils (using NullLogger as placeholder since VirtualDiskUtils expects ILogger)
+        // VirtualDiskUtils gets a null logger, so its own messages are not written.
         _virtualDiskUtils = new VirtualDiskUtils(NullLogger<VirtualDiskUtils>.Instance);
         
         // Read configuration settings
@@ -163,11 +163,11 @@ try {{
     /// <summary>
     /// Dismounts a VHDX file.
     /// </summary>
-    public async Task<bool> DismountAsync(string vhdxPath, bool force = false, string? mountFolder = null)
+    public async Task<bool> DismountAsync(string vhdxPath, bool force = false, string? originalMountedFolder = null)
     {
         try
         {
-            _logger.LogInformation("Dismounting VHDX: {VhdxPath} (force={Force}, mountFolder={MountFolder})", vhdxPath, force, mountFolder ?? "not specified");
+            _logger.LogInformation("Dismounting VHDX: {VhdxPath} (force={Force}, mountFolder={MountFolder})", vhdxPath, force, originalMountedFolder ?? "not specified");
 
             var useCrossPlatform = _useCrossPlatformMount || 
                                   (!OperatingSystem.IsWindows() && _preferCrossPlatformOnLinux);
@@ -181,14 +181,14 @@ try {{
                     if (useCrossPlatform)
                     {
                         _logger.LogInformation("Using cross-platform dismount (qemu-nbd)");
-                        // mountFolder may be null; it is passed through to let VirtualDiskUtils
+                        // originalMountedFolder may be null; it is passed through to let VirtualDiskUtils
                         // locate the mount itself.
-                        _virtualDiskUtils.DismountVirtualDiskCrossPlatform(vhdxPath, mountFolder);
+                        _virtualDiskUtils.DismountVirtualDiskCrossPlatform(vhdxPath, originalMountedFolder);
                     }
                     else
                     {
                         _logger.LogInformation("Using Windows PowerShell dismount");
-                        _virtualDiskUtils.DismountVirtualDisk(vhdxPath, mountFolder);
+                        _virtualDiskUtils.DismountVirtualDisk(vhdxPath, originalMountedFolder);
                     }
                     return true;
                 }
@@ -229,7 +229,7 @@ try {{
                 try
                 {
                     var escapedPath = vhdxPath?.Replace("'", "''");
-                    var powershellCheck = $@"
+                    var powershellScript = $@"
 try {{
     $ErrorActionPreference = 'Stop'
     $vhd = Get-VHD -Path '{escapedPath}' -ErrorAction SilentlyContinue
@@ -262,7 +262,7 @@ try {{
                     var processInfo = new System.Diagnostics.ProcessStartInfo
                     {
                         FileName = OperatingSystem.IsWindows() ? "powershell.exe" : "pwsh",
-                        Arguments = $"-NoProfile -Command \"{powershellCheck.Replace("\"", "\"\"")}\"",
+                        Arguments = $"-NoProfile -Command \"{powershellScript.Replace("\"", "\"\"")}\"",
                         RedirectStandardOutput = true,
                         RedirectStandardError = true,
                         UseShellExecute = false,
